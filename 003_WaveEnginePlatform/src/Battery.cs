@@ -53,9 +53,9 @@ namespace WaveEngine.Platform
                 try
                 {
                     this.ChargeLevel = (float)Xamarin.Essentials.Battery.ChargeLevel;
-                    this.PowerSource = Xamarin.Essentials.Battery.PowerSource;
-                    this.State = Xamarin.Essentials.Battery.State;
-                    this.EnergySaverStatus = Xamarin.Essentials.Battery.EnergySaverStatus;
+                    this.PowerSource = (BatteryPowerSources)Xamarin.Essentials.Battery.PowerSource;
+                    this.State = (BatteryStates)Xamarin.Essentials.Battery.State;
+                    this.EnergySaverStatus = (EnergySaverStates)Xamarin.Essentials.Battery.EnergySaverStatus;
 
                     Xamarin.Essentials.Battery.BatteryInfoChanged += this.Battery_BatteryInfoChanged;
                     Xamarin.Essentials.Battery.EnergySaverStatusChanged += this.Battery_EnergySaverStatusChanged;
@@ -111,15 +111,15 @@ namespace WaveEngine.Platform
             // Properties are updated before the event so listeners read the new values. The
             // tracker compares against them, so the same change is not reported again.
             this.ChargeLevel = (float)e.ChargeLevel;
-            this.PowerSource = e.PowerSource;
-            this.State = e.State;
+            this.PowerSource = (BatteryPowerSources)e.PowerSource;
+            this.State = (BatteryStates)e.State;
 
             this.BatteryInfoChanged?.Invoke(this, EventArgs.Empty);
         }
 
         private void Battery_EnergySaverStatusChanged(object? sender, EnergySaverStatusChangedEventArgs e)
         {
-            this.EnergySaverStatus = e.EnergySaverStatus;
+            this.EnergySaverStatus = (EnergySaverStates)e.EnergySaverStatus;
             this.EnergySaverStatusChanged?.Invoke(this, EventArgs.Empty);
         }
 

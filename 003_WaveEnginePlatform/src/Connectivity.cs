@@ -139,7 +139,7 @@ namespace WaveEngine.Platform
 
         private void EssentialsUpdateNetworkAccess()
         {
-            this.networkAccess = Xamarin.Essentials.Connectivity.NetworkAccess;
+            this.networkAccess = (NetworkAccess)Xamarin.Essentials.Connectivity.NetworkAccess;
         }
 
         private void EssentialsUpdateConnectionProfiles()
@@ -147,7 +147,7 @@ namespace WaveEngine.Platform
             var essentialProfiles = Xamarin.Essentials.Connectivity.ConnectionProfiles;
             // Select defers work, so the result is a projection evaluated each time it is
             // enumerated.
-            this.connectionProfiles = essentialProfiles.Select(p => p);
+            this.connectionProfiles = essentialProfiles.Select(p => (ConnectionProfiles)p);
         }
 
         private async Task PluginUpdateNetworkAccess()

@@ -61,12 +61,12 @@ namespace WaveEngine.Platform
             // Events fire only when a value differs from what the owning Battery currently holds.
             if (this.battery.ChargeLevel != chargeLevel || this.battery.PowerSource != powerSource || this.battery.State != state)
             {
-                this.BatteryInfoChanged?.Invoke(this, new BatteryInfoChangedEventArgs((double)chargeLevel, state, powerSource));
+                this.BatteryInfoChanged?.Invoke(this, new BatteryInfoChangedEventArgs((double)chargeLevel, (BatteryState)state, (BatteryPowerSource)powerSource));
             }
 
             if (this.battery.EnergySaverStatus != energySaver)
             {
-                this.EnergySaverStatusChanged?.Invoke(this, new EnergySaverStatusChangedEventArgs(energySaver));
+                this.EnergySaverStatusChanged?.Invoke(this, new EnergySaverStatusChangedEventArgs((EnergySaverStatus)energySaver));
             }
         }
     }

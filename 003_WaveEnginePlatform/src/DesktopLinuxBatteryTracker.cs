@@ -66,7 +66,7 @@ namespace WaveEngine.Platform
                 case "Charging": return BatteryStates.Charging;
                 case "Discharging": return BatteryStates.Discharging;
                 case "Full": return BatteryStates.Full;
-                case "Idle": return BatteryStates.NotCharging;
+                case "Not charging": return BatteryStates.NotCharging;
                 // Any status text not listed maps to Unknown.
                 default: return BatteryStates.Unknown;
             }
