@@ -4,6 +4,9 @@ using System.Numerics;
 using WaveEngine.Common.Graphics;
 using SharpDX.Direct3D11;
 using SharpDX;
+using BlendStateDescription = WaveEngine.Common.Graphics.BlendStateDescription;
+using DepthStencilStateDescription = WaveEngine.Common.Graphics.DepthStencilStateDescription;
+using RasterizerStateDescription = WaveEngine.Common.Graphics.RasterizerStateDescription;
 
 namespace WaveEngine.DirectX11
 {
@@ -147,9 +150,9 @@ namespace WaveEngine.DirectX11
             for (int i = 0; i < 8; i++)
             {
                 blendDesc.RenderTarget[i].IsBlendEnabled = targets[i].BlendEnable;
-                blendDesc.RenderTarget[i].SourceBlend = targets[i].SourceBlendColor;
-                blendDesc.RenderTarget[i].DestinationBlend = targets[i].DestinationBlendColor;
-                blendDesc.RenderTarget[i].BlendOperation = targets[i].BlendOperationColor;
+                blendDesc.RenderTarget[i].SourceBlend = (SharpDX.Direct3D11.BlendOption)targets[i].SourceBlendColor;
+                blendDesc.RenderTarget[i].DestinationBlend = (SharpDX.Direct3D11.BlendOption)targets[i].DestinationBlendColor;
+                blendDesc.RenderTarget[i].BlendOperation = (SharpDX.Direct3D11.BlendOperation)targets[i].BlendOperationColor;
                 blendDesc.RenderTarget[i].SourceAlphaBlend = (SharpDX.Direct3D11.BlendOption)targets[i].SourceBlendAlpha;
                 blendDesc.RenderTarget[i].DestinationAlphaBlend = (SharpDX.Direct3D11.BlendOption)targets[i].DestinationBlendAlpha;
                 blendDesc.RenderTarget[i].AlphaBlendOperation = (SharpDX.Direct3D11.BlendOperation)targets[i].BlendOperationAlpha;
@@ -173,17 +176,17 @@ namespace WaveEngine.DirectX11
 
                 FrontFace = new DepthStencilOperationDescription
                 {
-                    FailOperation = description.FrontFace.StencilFailOperation,
-                    PassOperation = description.FrontFace.StencilPassOperation,
-                    DepthFailOperation = description.FrontFace.StencilDepthFailOperation,
+                    FailOperation = (SharpDX.Direct3D11.StencilOperation)description.FrontFace.StencilFailOperation,
+                    PassOperation = (SharpDX.Direct3D11.StencilOperation)description.FrontFace.StencilPassOperation,
+                    DepthFailOperation = (SharpDX.Direct3D11.StencilOperation)description.FrontFace.StencilDepthFailOperation,
                     Comparison = description.FrontFace.StencilFunction.ToDirectX()
                 },
 
                 BackFace = new DepthStencilOperationDescription
                 {
-                    FailOperation = description.BackFace.StencilFailOperation,
-                    PassOperation = description.BackFace.StencilPassOperation,
-                    DepthFailOperation = description.BackFace.StencilDepthFailOperation,
+                    FailOperation = (SharpDX.Direct3D11.StencilOperation)description.BackFace.StencilFailOperation,
+                    PassOperation = (SharpDX.Direct3D11.StencilOperation)description.BackFace.StencilPassOperation,
+                    DepthFailOperation = (SharpDX.Direct3D11.StencilOperation)description.BackFace.StencilDepthFailOperation,
                     Comparison = description.BackFace.StencilFunction.ToDirectX()
                 }
             };

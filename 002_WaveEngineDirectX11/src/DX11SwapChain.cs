@@ -3,6 +3,7 @@ using WaveEngine.Common;
 using WaveEngine.Common.Graphics;
 using WaveEngine.Platform;
 using Device = SharpDX.Direct3D11.Device;
+using SwapChain = WaveEngine.Common.Graphics.SwapChain;
 using SwapChainDescription = WaveEngine.Common.Graphics.SwapChainDescription;
 using SwapChainDescription1 = SharpDX.DXGI.SwapChainDescription1;
 using Texture2D = SharpDX.Direct3D11.Texture2D;

@@ -88,3 +88,38 @@ namespace WaveEngine.Mathematics
         public static float ToRadians(double degrees) => (float)(degrees * Math.PI / 180.0);
     }
 }
+
+namespace WaveEngine.Mathematics
+{
+    public struct Vector4
+    {
+        public float X;
+        public float Y;
+        public float Z;
+        public float W;
+
+        public Vector4(float x, float y, float z, float w)
+        {
+            this.X = x;
+            this.Y = y;
+            this.Z = z;
+            this.W = w;
+        }
+    }
+
+    public struct Rectangle
+    {
+        public int X;
+        public int Y;
+        public int Width;
+        public int Height;
+
+        public int Left => this.X;
+
+        public int Top => this.Y;
+
+        public int Right => this.X + this.Width;
+
+        public int Bottom => this.Y + this.Height;
+    }
+}
