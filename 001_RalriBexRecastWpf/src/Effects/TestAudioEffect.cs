@@ -40,7 +40,7 @@ namespace RalriBex.Recast.Wpf.Effects
 
             effect = new MixingSampleProvider(waveFormat);
             effectWave = effect.ToWaveProvider();
-            effect.AddMixerInput(provider);
+            effect.AddMixerInput(provider.ToSampleProvider());
 
             LoadBackgroundAudio();
         }
@@ -137,7 +137,7 @@ namespace RalriBex.Recast.Wpf.Effects
             provider.AddSamples(buffer, offset, length);
             // Mixed output replaces the input in place. The returned length may be shorter than
             // the input length.
-            var count = effectWave.Read(buffer, offset, length);
+            var count = effectWave.Read(buffer.AsSpan(offset, length));
 
             return (buffer: buffer, offset: offset, length: count);
         }

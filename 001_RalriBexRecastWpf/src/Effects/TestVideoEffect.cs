@@ -5,7 +5,6 @@ using RalriBex.Recast.Wpf.Models;
 using RalriBex.Recast.Wpf.Models.Parameters;
 using SharpDX.Direct3D11;
 using BindFlags = SharpDX.Direct3D11.BindFlags;
-using Bool = SharpDX.Bool;
 using Buffer = SharpDX.Direct3D11.Buffer;
 using CpuAccessFlags = SharpDX.Direct3D11.CpuAccessFlags;
 using ResourceUsage = SharpDX.Direct3D11.ResourceUsage;
@@ -46,7 +45,7 @@ namespace RalriBex.Recast.Wpf.Effects
             frame.Device.ImmediateContext.CopyResource(frame, this.cpuRenderTarget);
             // Mapping for read waits until the copy above has finished on the GPU.
             var inputData = frame.Device.ImmediateContext.MapSubresource(
-                resource: this.cpuRenderTarget,
+                resourceRef: this.cpuRenderTarget,
                 subresource: 0,
                 mapType: MapMode.Read,
                 mapFlags: MapFlags.None
@@ -61,7 +60,7 @@ namespace RalriBex.Recast.Wpf.Effects
             );
 
             frame.Device.ImmediateContext.UnmapSubresource(
-                resource: this.cpuRenderTarget,
+                resourceRef: this.cpuRenderTarget,
                 subresource: 0
             );
 
@@ -82,7 +81,7 @@ namespace RalriBex.Recast.Wpf.Effects
 
             // WriteDiscard drops the previous contents, so the whole buffer is written below.
             var outputData = frame.Device.ImmediateContext.MapSubresource(
-                resource: this.dynamicRenderTarget,
+                resourceRef: this.dynamicRenderTarget,
                 subresource: 0,
                 mapType: MapMode.WriteDiscard,
                 mapFlags: MapFlags.None
@@ -95,7 +94,7 @@ namespace RalriBex.Recast.Wpf.Effects
             );
 
             frame.Device.ImmediateContext.UnmapSubresource(
-                resource: this.dynamicRenderTarget,
+                resourceRef: this.dynamicRenderTarget,
                 subresource: 0
             );
 

@@ -88,11 +88,10 @@ namespace RalriBex.Recast.Wpf.Models
 
                     // Overflowing input is dropped rather than thrown, and reads return only what
                     // is buffered.
-                    this.waveProvider = new BufferedWaveProvider(captureFormat)
+                    this.waveProvider = new BufferedWaveProvider(captureFormat, TimeSpan.FromMilliseconds(100))
                     {
                         DiscardOnBufferOverflow = true,
                         ReadFully = false,
-                        BufferDuration = TimeSpan.FromMilliseconds(100),
                     };
                     var sampleProvider = this.waveProvider.ToSampleProvider().WithFormat(wavFormat);
                     // Sized to hold 100 ms in the output format, enough for one full read of the
@@ -170,7 +169,7 @@ namespace RalriBex.Recast.Wpf.Models
         {
             this.waveProvider.AddSamples(e.Buffer, 0, e.BytesRecorded);
             // Reads what can be converted right now; read can be 0 when little input has built up.
-            var read = this.resultProvider.Read(this.buffer, 0, this.buffer.Length);
+            var read = this.resultProvider.Read(this.buffer.AsSpan(0, this.buffer.Length));
 
             this.SamplesArrived?.Invoke(this, this.buffer, 0, read);
         }

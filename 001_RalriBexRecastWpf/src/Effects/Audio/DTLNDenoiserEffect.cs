@@ -44,7 +44,7 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
         DTLNDenoiserOnnx denoiser;
 
 
-        public (byte[] buffer, int bufferOffset, int bufferCount) Process(byte[] buffer, int bufferOffset, int bufferCount)
+        public (byte[] buffer, int offset, int length) Process(byte[] buffer, int bufferOffset, int bufferCount)
         {
             if (bufferCount > 0)
             {
@@ -75,7 +75,7 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
 
             while (this.subscriberPipelineProviderIn.BufferedDuration.TotalMilliseconds > block_len_ms)
             {
-                this.subscriberPipelineProviderOut.Read(modelInputBuffer.FloatBuffer, 0, block_len);
+                this.subscriberPipelineProviderOut.Read(modelInputBuffer.FloatBuffer.AsSpan(0, block_len));
 
                 this.denoiser.Process(modelInputBuffer, modelOuputBuffer);
 
@@ -83,7 +83,7 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
 
                 var outputOffset = output_block_len * offset;
                 // The offset is in floats, one source-format block per model block.
-                this.publisherPipelineProviderOut.Read((float[])upsampledBlockBuffer, outputOffset, output_block_len);
+                this.publisherPipelineProviderOut.Read(((float[])upsampledBlockBuffer).AsSpan(outputOffset, output_block_len));
 
                 offset++;
 

@@ -48,7 +48,7 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
 
         public static IEnumerable<IEffectParameter> Parameters()
         {
-            return new[]
+            return new IEffectParameter[]
             {
                 new IntEffectParameter { Name = "Frequency (Hz)", Value = 440, Default = 440, MinValue = 80, MaxValue = 2000, },
                 new DoubleEffectParameter { Name = "Amplitude", Value = 1, Default = 1, MinValue = 0, MaxValue = 1 },

@@ -41,7 +41,7 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
 
         public static IEnumerable<IEffectParameter> Parameters()
         {
-            return new[]
+            return new IEffectParameter[]
             {
                 new IntEffectParameter { Name = "Size", Value = 9, Default = 9, MinValue = 1, MaxValue = 29, Step = 2 },
                 new DoubleEffectParameter { Name = "Threshold", Value = 0, Default = 0, MinValue = 0, MaxValue = 5, Step=0.05 },

@@ -1,0 +1,102 @@
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using RalriBex.Recast.Wpf.Models;
+using RalriBex.Recast.Wpf.Models.Parameters;
+using WaveEngine.Common.Graphics;
+
+namespace RalriBex.Recast.Wpf.Effects.Image
+{
+    /// <summary>
+    /// Soft skin: blends each pixel with an edge-preserving blur of its neighbourhood, by the
+    /// smoothness the user picks.
+    /// </summary>
+    public class BeautifyEffect : BaseComputeShaderEffect
+    {
+        protected override string ShaderPath { get; } = "Effects\\Shaders\\Beautify.fx";
+
+        private ResourceLayout computeResourceLayout;
+        private SamplerState sampler;
+        private Buffer constantBuffer;
+        private ComputeData computeData;
+        private DoubleEffectParameter smoothness;
+
+        protected override void Initilize()
+        {
+            base.Initilize();
+            this.computeData.smoothness = (float)(this.smoothness?.Value ?? 0.5);
+            var constantBufferDescription = new BufferDescription((uint)Unsafe.SizeOf<ComputeData>(), BufferFlags.ConstantBuffer, ResourceUsage.Default);
+            this.constantBuffer = this.graphicsContext.Factory.CreateBuffer(ref this.computeData, ref constantBufferDescription);
+            var samplerDescription = SamplerStates.LinearClamp;
+            this.sampler = this.graphicsContext.Factory.CreateSamplerState(ref samplerDescription);
+            var computeLayoutDescription = new ResourceLayoutDescription(
+                new LayoutElementDescription(0, ResourceType.ConstantBuffer, ShaderStages.Compute),
+                new LayoutElementDescription(0, ResourceType.TextureView, ShaderStages.Compute),
+                new LayoutElementDescription(0, ResourceType.RWTextureView, ShaderStages.Compute),
+                new LayoutElementDescription(0, ResourceType.Sampler, ShaderStages.Compute));
+            this.computeResourceLayout = this.graphicsContext.Factory.CreateResourceLayout(ref computeLayoutDescription);
+        }
+
+        protected override ResourceSetDescription CreateResourceSetDescription()
+        {
+            return new ResourceSetDescription(this.computeResourceLayout, this.constantBuffer, this.inputTexture2D, this.outputTexture2D, this.sampler);
+        }
+
+        protected override void ProcessingFrame(CommandBuffer commandBuffer)
+        {
+            commandBuffer.UpdateBufferData(this.constantBuffer, ref this.computeData);
+        }
+
+        public override void SetParameters(IEnumerable<IEffectParameter> parameters)
+        {
+            this.smoothness = (DoubleEffectParameter)parameters.ElementAt(0);
+            this.smoothness.PropertyChanged += this.Smoothness_PropertyChanged;
+        }
+
+        private void Smoothness_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(DoubleEffectParameter.Value))
+            {
+                this.computeData.smoothness = (float)this.smoothness.Value;
+            }
+        }
+
+        public static IEnumerable<IEffectParameter> Parameters()
+        {
+            yield return new DoubleEffectParameter
+            {
+                Name = "Smoothness",
+                Value = 0.5d,
+                Default = 0.5d,
+                MinValue = 0.0d,
+                MaxValue = 1.0d,
+                Step = 0.05d,
+            };
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            if (this.smoothness != null)
+            {
+                this.smoothness.PropertyChanged -= this.Smoothness_PropertyChanged;
+            }
+
+            this.constantBuffer?.Dispose();
+            this.computeResourceLayout?.Dispose();
+            this.sampler?.Dispose();
+            this.constantBuffer = null;
+            this.computeResourceLayout = null;
+            this.sampler = null;
+        }
+
+        public struct ComputeData
+        {
+            public float smoothness;
+            public float pad0;
+            public float pad1;
+            public float pad2;
+        }
+    }
+}
