@@ -35,8 +35,18 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
         private void UpdateParameters()
         {
             // One flanger a channel, because each keeps its own delay line.
-            this.flangerCh1 = new FlangerEffect(this.sampleRate, (float)this.lfoFrequency.Value, (float)(this.width.Value / 1000), (float)this.depth.Value);
-            this.flangerCh2 = new FlangerEffect(this.sampleRate, (float)this.lfoFrequency.Value, (float)(this.width.Value / 1000), (float)this.depth.Value);
+            this.flangerCh1 = this.CreateFlanger();
+            this.flangerCh2 = this.CreateFlanger();
+        }
+
+        /// <summary>The output is (1 - depth) of the signal plus depth of its swept, delayed copy.</summary>
+        private FlangerEffect CreateFlanger()
+        {
+            return new FlangerEffect(this.sampleRate, (float)this.lfoFrequency.Value, (float)(this.width.Value / 1000), (float)this.depth.Value)
+            {
+                Dry = 1 - (float)this.depth.Value,
+                Wet = 1,
+            };
         }
 
         public static IEnumerable<IEffectParameter> Parameters()
