@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
+using RalriBex.Recast.Wpf.Models.Parameters;
 using RalriBex.Recast.Wpf.ViewModels;
 using System;
 using System.Diagnostics;
@@ -68,6 +69,26 @@ namespace RalriBex.Recast.Wpf
                 // Clicks while the command is disabled do nothing.
                 if (vm.UpdateAppCommand.CanExecute(null))
                     vm.UpdateAppCommand.Execute(null);
+            }
+        }
+
+        /// <summary>
+        /// Opens a file dialog for a file parameter, filtered by its allowed extensions and
+        /// starting in its default folder; the chosen file becomes the parameter's value.
+        /// </summary>
+        private void BrowseFile_Click(object sender, RoutedEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.DataContext is FileEffectParameter parameter)
+            {
+                var dialog = new Microsoft.Win32.OpenFileDialog
+                {
+                    Filter = parameter.AllowedExtensions,
+                    InitialDirectory = parameter.DefaultFolder,
+                };
+                if (dialog.ShowDialog(this) == true)
+                {
+                    parameter.Value = dialog.FileName;
+                }
             }
         }
     }

@@ -13,6 +13,11 @@ namespace RalriBex.Recast.Wpf.Controls
     [TemplatePart(Name = ImageHostPart, Type = typeof(Image))]
     public class CameraViewer : Control
     {
+        static CameraViewer()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(CameraViewer), new FrameworkPropertyMetadata(typeof(CameraViewer)));
+        }
+
         /// <summary>
         /// Image part name.
         /// </summary>
