@@ -29,7 +29,7 @@ namespace WaveEngine.DirectX11
                 Usage = description.Usage.ToDirectX(),
                 BindFlags = description.Flags.ToDirectX(),
                 CpuAccessFlags = description.CpuAccess.ToDirectX(),
-                OptionFlags = description.Type == TextureType.TextureCube || description.Type == TextureType.TextureCubeArray ? ResourceOptionFlags.TextureCube : ResourceOptionFlags.None,
+                OptionFlags = ResourceOptionFlags.None,
             };
 
             var texture = data == null

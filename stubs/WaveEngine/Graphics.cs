@@ -79,11 +79,11 @@ namespace WaveEngine.Common.Graphics
 
     public enum CommandBufferState { Initial, Begin, End, Committed }
 
-    public enum CommandQueueType { Graphics, Compute, Copy }
+    public enum CommandQueueType { Graphics, Compute }
 
     public enum CompilationMode { None, Debug, Release, Optimization = Release }
 
-    public enum GraphicsProfile { Level_11_0, DX11 = Level_11_0, Level_11_1 }
+    public enum GraphicsProfile { Level_11_0, DX11 = Level_11_0 }
 
     /// <summary>Pixel formats, numbered as DXGI_FORMAT.</summary>
     public enum PixelFormat
@@ -107,7 +107,7 @@ namespace WaveEngine.Common.Graphics
 
     public enum TextureSampleCount { None = 1, Count2 = 2, Count4 = 4, Count8 = 8, Count16 = 16, Count32 = 32 }
 
-    public enum TextureType { Texture1D, Texture1DArray, Texture2D, Texture2DArray, TextureCube, TextureCubeArray, Texture3D }
+    public enum TextureType { Texture2D, Texture2DArray }
 
     public enum IndexFormat { UInt16, UInt32 }
 
