@@ -75,18 +75,28 @@ namespace RalriBex.Recast.Wpf.Effects.Image
         /// <summary>The default bindings: t0 frame, u0 output, s0 linear clamp sampler.</summary>
         protected virtual ResourceSetDescription CreateResourceSetDescription()
         {
+            var (layout, sampler) = this.CreateLayout(
+                new LayoutElementDescription(0, ResourceType.Texture, ShaderStages.Compute),
+                new LayoutElementDescription(0, ResourceType.TextureReadWrite, ShaderStages.Compute),
+                new LayoutElementDescription(0, ResourceType.Sampler, ShaderStages.Compute));
+            return new ResourceSetDescription(layout, this.inputTexture2D, this.outputTexture2D, sampler);
+        }
+
+        /// <summary>
+        /// Creates the layout for the given slots and a linear clamp sampler once; later calls
+        /// return the same two, which Dispose releases.
+        /// </summary>
+        protected (ResourceLayout Layout, WaveEngine.Common.Graphics.SamplerState Sampler) CreateLayout(params LayoutElementDescription[] elements)
+        {
             if (this.defaultLayout == null)
             {
-                var layoutDescription = new ResourceLayoutDescription(
-                    new LayoutElementDescription(0, ResourceType.Texture, ShaderStages.Compute),
-                    new LayoutElementDescription(0, ResourceType.TextureReadWrite, ShaderStages.Compute),
-                    new LayoutElementDescription(0, ResourceType.Sampler, ShaderStages.Compute));
+                var layoutDescription = new ResourceLayoutDescription(elements);
                 this.defaultLayout = this.graphicsContext.Factory.CreateResourceLayout(ref layoutDescription);
                 var samplerDescription = SamplerStates.LinearClamp;
                 this.defaultSampler = this.graphicsContext.Factory.CreateSamplerState(ref samplerDescription);
             }
 
-            return new ResourceSetDescription(this.defaultLayout, this.inputTexture2D, this.outputTexture2D, this.defaultSampler);
+            return (this.defaultLayout, this.defaultSampler);
         }
 
         /// <summary>Runs inside the frame's command buffer, before the dispatch.</summary>

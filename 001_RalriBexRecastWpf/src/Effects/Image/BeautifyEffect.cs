@@ -16,8 +16,6 @@ namespace RalriBex.Recast.Wpf.Effects.Image
     {
         protected override string ShaderPath { get; } = "Effects\\Shaders\\Beautify.fx";
 
-        private ResourceLayout computeResourceLayout;
-        private SamplerState sampler;
         private Buffer constantBuffer;
         private ComputeData computeData;
         private DoubleEffectParameter smoothness;
@@ -28,19 +26,16 @@ namespace RalriBex.Recast.Wpf.Effects.Image
             this.computeData.smoothness = (float)(this.smoothness?.Value ?? 0.5);
             var constantBufferDescription = new BufferDescription((uint)Unsafe.SizeOf<ComputeData>(), BufferFlags.ConstantBuffer, ResourceUsage.Default);
             this.constantBuffer = this.graphicsContext.Factory.CreateBuffer(ref this.computeData, ref constantBufferDescription);
-            var samplerDescription = SamplerStates.LinearClamp;
-            this.sampler = this.graphicsContext.Factory.CreateSamplerState(ref samplerDescription);
-            var computeLayoutDescription = new ResourceLayoutDescription(
-                new LayoutElementDescription(0, ResourceType.ConstantBuffer, ShaderStages.Compute),
-                new LayoutElementDescription(0, ResourceType.TextureView, ShaderStages.Compute),
-                new LayoutElementDescription(0, ResourceType.RWTextureView, ShaderStages.Compute),
-                new LayoutElementDescription(0, ResourceType.Sampler, ShaderStages.Compute));
-            this.computeResourceLayout = this.graphicsContext.Factory.CreateResourceLayout(ref computeLayoutDescription);
         }
 
         protected override ResourceSetDescription CreateResourceSetDescription()
         {
-            return new ResourceSetDescription(this.computeResourceLayout, this.constantBuffer, this.inputTexture2D, this.outputTexture2D, this.sampler);
+            var (layout, sampler) = this.CreateLayout(
+                new LayoutElementDescription(0, ResourceType.ConstantBuffer, ShaderStages.Compute),
+                new LayoutElementDescription(0, ResourceType.TextureView, ShaderStages.Compute),
+                new LayoutElementDescription(0, ResourceType.RWTextureView, ShaderStages.Compute),
+                new LayoutElementDescription(0, ResourceType.Sampler, ShaderStages.Compute));
+            return new ResourceSetDescription(layout, this.constantBuffer, this.inputTexture2D, this.outputTexture2D, sampler);
         }
 
         protected override void ProcessingFrame(CommandBuffer commandBuffer)
@@ -84,11 +79,7 @@ namespace RalriBex.Recast.Wpf.Effects.Image
             }
 
             this.constantBuffer?.Dispose();
-            this.computeResourceLayout?.Dispose();
-            this.sampler?.Dispose();
             this.constantBuffer = null;
-            this.computeResourceLayout = null;
-            this.sampler = null;
         }
 
         public struct ComputeData
