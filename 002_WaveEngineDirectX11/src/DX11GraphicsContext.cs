@@ -46,22 +46,12 @@ namespace WaveEngine.DirectX11
 
         public override CompilationResult ShaderCompile(string shaderSource, string entryPoint, ShaderStages stage, CompilerParameters parameters)
         {
-            var flags = parameters.CompilationMode == CompilationMode.Debug
-                ? ShaderFlags.Debug | ShaderFlags.SkipOptimization
-                : parameters.CompilationMode == CompilationMode.None ? ShaderFlags.None : ShaderFlags.OptimizationLevel3;
-            string profile = stage switch
-            {
-                ShaderStages.Vertex => "vs_",
-                ShaderStages.Hull => "hs_",
-                ShaderStages.Domain => "ds_",
-                ShaderStages.Geometry => "gs_",
-                ShaderStages.Pixel => "ps_",
-                _ => "cs_",
-            } + "5_0";
+            // Every caller compiles compute shaders.
+            var flags = parameters.CompilationMode == CompilationMode.None ? ShaderFlags.None : ShaderFlags.OptimizationLevel3;
 
             try
             {
-                using (var result = ShaderBytecode.Compile(shaderSource, entryPoint, profile, flags))
+                using (var result = ShaderBytecode.Compile(shaderSource, entryPoint, "cs_5_0", flags))
                 {
                     return new CompilationResult(result.Bytecode?.Data, result.HasErrors, result.Message);
                 }

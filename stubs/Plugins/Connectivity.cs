@@ -14,12 +14,10 @@ namespace Plugin.Connectivity.Abstractions
 
     public class ConnectivityChangedEventArgs : EventArgs
     {
-        public bool IsConnected { get; set; }
     }
 
     public class ConnectivityTypeChangedEventArgs : EventArgs
     {
-        public IEnumerable<ConnectionType> ConnectionTypes { get; set; }
     }
 }
 
@@ -42,8 +40,8 @@ namespace Plugin.Connectivity
         {
             NetworkChange.NetworkAvailabilityChanged += (s, e) =>
             {
-                this.ConnectivityChanged?.Invoke(this, new ConnectivityChangedEventArgs { IsConnected = e.IsAvailable });
-                this.ConnectivityTypeChanged?.Invoke(this, new ConnectivityTypeChangedEventArgs { ConnectionTypes = this.ConnectionTypes });
+                this.ConnectivityChanged?.Invoke(this, new ConnectivityChangedEventArgs());
+                this.ConnectivityTypeChanged?.Invoke(this, new ConnectivityTypeChangedEventArgs());
             };
         }
 

@@ -4,7 +4,7 @@ using System;
 
 namespace Plugin.DeviceInfo.Abstractions
 {
-    public enum Idiom { Unknown, Phone, Tablet, Desktop, TV, Watch, Car }
+    public enum Idiom { Tablet, Desktop, TV }
 
     public interface IDeviceInfo
     {

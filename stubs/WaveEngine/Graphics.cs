@@ -81,7 +81,7 @@ namespace WaveEngine.Common.Graphics
 
     public enum CommandQueueType { Graphics, Compute }
 
-    public enum CompilationMode { None, Debug, Release, Optimization = Release }
+    public enum CompilationMode { None, Release, Optimization = Release }
 
     public enum GraphicsProfile { Level_11_0, DX11 = Level_11_0 }
 
@@ -91,28 +91,23 @@ namespace WaveEngine.Common.Graphics
         Unknown = 0,
         R32G32B32A32_Float = 2,
         R8G8B8A8_UNorm = 28,
-        R8G8B8A8_UNorm_SRgb = 29,
-        D32_Float = 40,
         R32_Float = 41,
-        D24_UNorm_S8_UInt = 45,
-        R8_UNorm = 61,
         B8G8R8A8_UNorm = 87,
-        B8G8R8A8_UNorm_SRgb = 91,
     }
 
-    public enum ResourceUsage { Default, Immutable, Dynamic, Staging }
+    public enum ResourceUsage { Default, Dynamic = 2, Staging }
 
     [Flags]
     public enum ResourceCpuAccess { None = 0, Write = 1, Read = 2 }
 
-    public enum TextureSampleCount { None = 1, Count2 = 2, Count4 = 4, Count8 = 8, Count16 = 16, Count32 = 32 }
+    public enum TextureSampleCount { None = 1 }
 
     public enum TextureType { Texture2D, Texture2DArray }
 
     public enum IndexFormat { UInt16, UInt32 }
 
     /// <summary>Comparison functions, numbered as D3D11_COMPARISON_FUNC.</summary>
-    public enum ComparisonFunction { Never = 1, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
+    public enum ComparisonFunction { Never = 1 }
 
     public enum TextureFilter { Point, Linear, Anisotropic, MinPoint_MagLinear_MipPoint, MinLinear_MagPoint_MipLinear }
 
@@ -122,34 +117,19 @@ namespace WaveEngine.Common.Graphics
     public enum SamplerBorderColor { TransparentBlack, OpaqueBlack, OpaqueWhite }
 
     /// <summary>Cull modes, numbered as D3D11_CULL_MODE.</summary>
-    public enum CullMode { None = 1, Front, Back }
+    public enum CullMode { }
 
     /// <summary>Fill modes, numbered as D3D11_FILL_MODE.</summary>
-    public enum FillMode { Wireframe = 2, Solid }
+    public enum FillMode { }
 
     /// <summary>Blend factors, numbered as D3D11_BLEND.</summary>
-    public enum Blend
-    {
-        Zero = 1,
-        One,
-        SourceColor,
-        InverseSourceColor,
-        SourceAlpha,
-        InverseSourceAlpha,
-        DestinationAlpha,
-        InverseDestinationAlpha,
-        DestinationColor,
-        InverseDestinationColor,
-        SourceAlphaSaturate,
-        BlendFactor = 14,
-        InverseBlendFactor,
-    }
+    public enum Blend { }
 
     /// <summary>Blend operations, numbered as D3D11_BLEND_OP.</summary>
-    public enum BlendOperation { Add = 1, Subtract, ReverseSubtract, Min, Max }
+    public enum BlendOperation { }
 
     /// <summary>Stencil operations, numbered as D3D11_STENCIL_OP.</summary>
-    public enum StencilOperation { Keep = 1, Zero, Replace, IncrementSaturation, DecrementSaturation, Invert, Increment, Decrement }
+    public enum StencilOperation { }
 
     /// <summary>Colour write mask, with D3D11's bits.</summary>
     [Flags]
@@ -169,16 +149,10 @@ namespace WaveEngine.Common.Graphics
 
     public class ValidationLayer
     {
-        public enum Severity { Information, Warning, Error }
-
-        public event EventHandler<string> Error;
+        public enum Severity { Error }
 
         public void Notify(string tag, string message, Severity severity)
         {
-            if (severity == Severity.Error)
-            {
-                this.Error?.Invoke(this, $"[{tag}] {message}");
-            }
         }
     }
 
@@ -458,8 +432,6 @@ namespace WaveEngine.Common.Graphics
     {
         public ComputeShaderStateDescription shaderDescription;
         public ResourceLayout[] ResourceLayouts;
-        public uint ThreadGroupSizeX;
-        public uint ThreadGroupSizeY;
         public uint ThreadGroupSizeZ;
     }
 
@@ -614,17 +586,11 @@ namespace WaveEngine.Common.Graphics
     {
         public Texture AttachmentTexture;
         public Texture ResolvedTexture;
-        public uint FirstSlice;
-        public uint SliceCount;
-        public uint MipSlice;
 
         public FrameBufferAttachment(Texture attachedTexture, uint firstSlice, uint sliceCount, uint mipSlice)
         {
             this.AttachmentTexture = attachedTexture;
             this.ResolvedTexture = null;
-            this.FirstSlice = firstSlice;
-            this.SliceCount = sliceCount;
-            this.MipSlice = mipSlice;
         }
     }
 
@@ -778,8 +744,6 @@ namespace WaveEngine.Common.Graphics
 
         protected abstract void SetComputePipelineStateInternal(ComputePipelineState pipeline);
 
-        public void SetGraphicsPipelineState(GraphicsPipelineState pipeline) => this.SetGraphicsPipelineStateInternal(pipeline);
-
         protected abstract void SetGraphicsPipelineStateInternal(GraphicsPipelineState pipeline);
 
         public void SetResourceSet(ResourceSet resourceSet) => this.SetResourceSet(resourceSet, 0, null);
@@ -806,8 +770,6 @@ namespace WaveEngine.Common.Graphics
         }
 
         protected abstract void UpdateBufferDataInternal(Buffer buffer, IntPtr source, uint sourceSizeInBytes, uint destinationOffsetInBytes = 0);
-
-        public void CopyBufferDataTo(Buffer buffer, Buffer destination, uint sizeInBytes) => this.CopyBufferDataToInternal(buffer, destination, sizeInBytes);
 
         protected abstract void CopyBufferDataToInternal(Buffer buffer, Buffer destination, uint sizeInBytes, uint sourceOffset = 0, uint destinationOffset = 0);
 
@@ -841,11 +803,7 @@ namespace WaveEngine.Common.Graphics
 
         public abstract void DrawInstancedIndirect(Buffer argBuffer, uint offset, uint drawCount, uint stride);
 
-        public void BeginRenderPass(ref RenderPassDescription description) => this.BeginRenderPassInternal(ref description);
-
         protected abstract void BeginRenderPassInternal(ref RenderPassDescription description);
-
-        public void EndRenderPass() => this.EndRenderPassInternal();
 
         protected abstract void EndRenderPassInternal();
 

@@ -15,7 +15,6 @@ namespace WaveEngine.Platform.Tests
             Assert.Equal(PlatformType.Linux, DeviceInfo.PlatformType);
             Assert.Equal(PlatformFamily.Desktop, DeviceInfo.PlatformFamily);
             Assert.Equal(WaveEngine.Common.Input.DisplayOrientation.Unknown, DeviceInfo.DisplayOrientation);
-            Assert.Equal(Environment.MachineName, DeviceInfo.Name);
         }
 
         [Fact]

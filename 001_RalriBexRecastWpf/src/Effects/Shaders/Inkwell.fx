@@ -30,7 +30,6 @@ void CS(uint3 id : SV_DispatchThreadID)
         return;
     }
 
-    float2 uv = (id.xy + 0.5) / float2(width, height);
     float4 color = input[id.xy];
     float3 gray = Luminance(color.rgb).xxx;
     output[id.xy] = float4(LookUp(map, gray), color.a);

@@ -15,11 +15,6 @@ float3 LookUp(Texture2D<float4> map, float3 c)
         map.SampleLevel(linearSampler, float2(c.b, 0.8333), 0).b);
 }
 
-float Luminance(float3 c)
-{
-    return dot(c, float3(0.299, 0.587, 0.114));
-}
-
 [numthreads(8, 8, 1)]
 void CS(uint3 id : SV_DispatchThreadID)
 {
@@ -30,7 +25,6 @@ void CS(uint3 id : SV_DispatchThreadID)
         return;
     }
 
-    float2 uv = (id.xy + 0.5) / float2(width, height);
     float4 color = input[id.xy];
     output[id.xy] = float4(LookUp(map, color.rgb), color.a);
 }

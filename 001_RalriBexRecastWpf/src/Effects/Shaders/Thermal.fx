@@ -5,16 +5,6 @@ Texture2D<float4> map : register(t1);
 RWTexture2D<float4> output : register(u0);
 SamplerState linearSampler : register(s0);
 
-// Looks each channel up in its own row of a lookup map: red at the top, green in the middle,
-// blue at the bottom.
-float3 LookUp(Texture2D<float4> map, float3 c)
-{
-    return float3(
-        map.SampleLevel(linearSampler, float2(c.r, 0.1667), 0).r,
-        map.SampleLevel(linearSampler, float2(c.g, 0.5), 0).g,
-        map.SampleLevel(linearSampler, float2(c.b, 0.8333), 0).b);
-}
-
 float Luminance(float3 c)
 {
     return dot(c, float3(0.299, 0.587, 0.114));
@@ -30,7 +20,6 @@ void CS(uint3 id : SV_DispatchThreadID)
         return;
     }
 
-    float2 uv = (id.xy + 0.5) / float2(width, height);
     float4 color = input[id.xy];
     float heat = Luminance(color.rgb);
     output[id.xy] = float4(map.SampleLevel(linearSampler, float2(heat, 0.5), 0).rgb, color.a);

@@ -31,7 +31,6 @@ void CS(uint3 id : SV_DispatchThreadID)
         return;
     }
 
-    float2 uv = (id.xy + 0.5) / float2(width, height);
     float4 color = input[id.xy];
     float3 c = LookUp(map, color.rgb);
     float3 gradient = vignette.SampleLevel(linearSampler, float2(Luminance(c), 0.5), 0).rgb;

@@ -16,11 +16,6 @@ float3 LookUp(Texture2D<float4> map, float3 c)
         map.SampleLevel(linearSampler, float2(c.b, 0.8333), 0).b);
 }
 
-float Luminance(float3 c)
-{
-    return dot(c, float3(0.299, 0.587, 0.114));
-}
-
 [numthreads(8, 8, 1)]
 void CS(uint3 id : SV_DispatchThreadID)
 {
