@@ -1,8 +1,9 @@
 /*
  * Stand-in for the app's native model runner Ralribex.Onnx.dll (the model files cannot be had).
  * It runs no model: initModel keeps the caller's tensors, update passes the signal through
- * (dtln_1 answers a mask of ones, dtln_2 its input frame, deconv a full mask), getMetrics gives
- * zeros and disposeModel frees the handle.
+ * (dtln_1 answers a mask of ones, dtln_2 its input frame scaled by hop / window, 128 / 512, so that
+ * the caller's overlap-add of four frames gives the input back at its level; deconv a full mask),
+ * getMetrics gives zeros and disposeModel frees the handle.
  */
 #include <stdlib.h>
 #include <string.h>
@@ -41,7 +42,11 @@ void update(OnnxModel *model, unsigned char *inputBuffer, unsigned char *outputB
     if (strcmp(model->tag, "dtln_1") == 0) {
         fill_ones((float *)model->outputs[0], 257);
     } else if (strcmp(model->tag, "dtln_2") == 0) {
-        memcpy(model->outputs[0], model->inputs[0], 512 * sizeof(float));
+        const float *in = (const float *)model->inputs[0];
+        float *out = (float *)model->outputs[0];
+        for (int i = 0; i < 512; i++) {
+            out[i] = in[i] * (128.0f / 512.0f);
+        }
     } else if (outputBuffer != NULL) {
         fill_ones((float *)outputBuffer, model->width * model->height);
     }

@@ -112,7 +112,7 @@ namespace RalriBex.Recast.Wpf.Tests
             Assert.InRange(output.Length, Rate - 1000, Rate);
             var settled = output.Skip(Rate / 2).ToArray();
             Assert.InRange(Frequency(settled), 290, 310);
-            Assert.True(Rms(settled) > Rms(input) / 2);
+            Assert.InRange(Rms(settled), Rms(input) * 0.9, Rms(input) * 1.1);
         }
 
         private (IAudioEffect Effect, Effect Entry) Create(string id)

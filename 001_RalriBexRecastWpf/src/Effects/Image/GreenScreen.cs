@@ -30,10 +30,11 @@ namespace RalriBex.Recast.Wpf.Effects.Image
             base.Initilize();
             background = new TextureFromFile(graphicsContext, fileParameter?.Value);
 
-            // The shader starts at intensity 5.0, which is the same as the parameter's Default.
+            // The shader starts at the intensity parameter's value; 5.0, its Default, when no
+            // parameters were set.
             this.computeData = new ComputeData()
             {
-                intensity = 5.0f
+                intensity = (float)(this.intensity?.Value ?? 5.0d)
             };
 
             // The buffer size comes from the struct, so ComputeData must keep its 16-byte layout.
