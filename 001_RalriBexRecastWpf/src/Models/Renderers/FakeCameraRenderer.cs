@@ -9,12 +9,15 @@ namespace RalriBex.Recast.Wpf.Models.Renderers
     /// Hands the processed frames to the virtual camera: it copies each frame into a texture
     /// shared with the virtual-camera client and asks the client to send it. The camera renders at
     /// RendererWidth × RendererHeight; RenderSizeChanged tells the capture to match that size once
-    /// the client runs.
+    /// the client runs. The shared texture lives on a device of the renderer's own, since each
+    /// effect chain has its own device and the chain is rebuilt on every change.
     /// </summary>
     public unsafe class FakeCameraRenderer : IVideoRenderer, IDisposable
     {
         private readonly object sync = new object();
+        private SharpDX.Direct3D11.Device device;
         private Texture2D sharedTexture;
+        private IntPtr sharedHandle;
         private RalriBexRecastContext* context;
         private bool clientMissing;
 
@@ -35,17 +38,20 @@ namespace RalriBex.Recast.Wpf.Models.Renderers
             {
                 if (this.sharedTexture == null && !this.clientMissing)
                 {
-                    started = this.Start(frame.Device);
+                    started = this.Start();
                 }
 
                 if (this.context != null)
                 {
-                    var source = frame.QueryInterface<Texture2D>();
-                    using (source)
+                    // As in DirectXD3DImage.CopyResource: the shared texture is opened on the
+                    // frame's device through its handle, and the copy runs there.
+                    var frameDevice = frame.Device;
+                    using (var source = frame.QueryInterface<Texture2D>())
+                    using (var target = frameDevice.OpenSharedResource<Texture2D>(this.sharedHandle))
                     {
                         var region = new ResourceRegion(0, 0, 0, Math.Min(source.Description.Width, this.RendererWidth), Math.Min(source.Description.Height, this.RendererHeight), 1);
-                        frame.Device.ImmediateContext.CopySubresourceRegion(source, 0, region, this.sharedTexture, 0);
-                        frame.Device.ImmediateContext.Flush();
+                        frameDevice.ImmediateContext.CopySubresourceRegion(source, 0, region, target, 0);
+                        frameDevice.ImmediateContext.Flush();
                     }
                 }
             }
@@ -79,12 +85,16 @@ namespace RalriBex.Recast.Wpf.Models.Renderers
 
                 this.sharedTexture?.Dispose();
                 this.sharedTexture = null;
+                this.device?.Dispose();
+                this.device = null;
             }
         }
 
-        private bool Start(SharpDX.Direct3D11.Device device)
+        private bool Start()
         {
-            this.sharedTexture = new Texture2D(device, new Texture2DDescription
+            // BgraSupport is needed for the B8G8R8A8 texture shared with the client.
+            this.device = new SharpDX.Direct3D11.Device(SharpDX.Direct3D.DriverType.Hardware, DeviceCreationFlags.BgraSupport);
+            this.sharedTexture = new Texture2D(this.device, new Texture2DDescription
             {
                 Width = this.RendererWidth,
                 Height = this.RendererHeight,
@@ -100,11 +110,12 @@ namespace RalriBex.Recast.Wpf.Models.Renderers
 
             using (var resource = this.sharedTexture.QueryInterface<SharpDX.DXGI.Resource>())
             {
+                this.sharedHandle = resource.SharedHandle;
                 try
                 {
                     this.context = RalriBexRecastNative.initRalriBexRecast(new RecastArguments
                     {
-                        SharedTextureHandle = resource.SharedHandle,
+                        SharedTextureHandle = this.sharedHandle,
                         Width = this.RendererWidth,
                         Height = this.RendererHeight,
                     });
