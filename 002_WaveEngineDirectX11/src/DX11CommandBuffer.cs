@@ -568,6 +568,10 @@ namespace WaveEngine.DirectX11
                     }
                 }
             }
+            else
+            {
+                return true;
+            }
 
             return false;
         }

@@ -12,7 +12,7 @@ namespace WaveEngine.DirectX11
 {
     /// <summary>
     /// Caches one native Direct3D 11 state object per engine description, keyed by the
-    /// description's hash code, so repeated requests for an equal description reuse the same device
+    /// description's hash code (for rasterizer states, with the multisample flag), so repeated requests for an equal description reuse the same device
     /// object instead of creating a new one.
     /// </summary>
     public class DX11PipelineStateCache : IDisposable
@@ -41,7 +41,7 @@ namespace WaveEngine.DirectX11
         /// </summary>
         public RasterizerState GetNativeRasterizerState(ref RasterizerStateDescription description, bool isMultisampleEnabled)
         {
-            int descriptionHashCode = description.GetHashCode();
+            int descriptionHashCode = (description.GetHashCode() * 397) ^ isMultisampleEnabled.GetHashCode();
             RasterizerState rasterizerStateNative;
             if (!this.rasterizerStateCache.TryGetValue(descriptionHashCode, out rasterizerStateNative))
             {
@@ -251,6 +251,26 @@ namespace WaveEngine.DirectX11
             {
                 if (disposing)
                 {
+                    foreach (var state in this.rasterizerStateCache.Values)
+                    {
+                        state.Dispose();
+                    }
+
+                    foreach (var state in this.blendStateCache.Values)
+                    {
+                        state.Dispose();
+                    }
+
+                    foreach (var state in this.depthStencilStateCache.Values)
+                    {
+                        state.Dispose();
+                    }
+
+                    foreach (var layout in this.inputLayoutCache.Values)
+                    {
+                        layout?.Dispose();
+                    }
+
                     this.rasterizerStateCache?.Clear();
                     this.blendStateCache?.Clear();
                     this.depthStencilStateCache?.Clear();

@@ -113,9 +113,8 @@ namespace WaveEngine.DirectX11
 
         private void FillConstantBufferBindingInfo(List<Tuple<LayoutElementDescription, Buffer>>[] buffersArray)
         {
-            // Sized for one run per stage. A stage with gaps in its slots needs more than one run,
-            // and once the total passes 6 the index goes out of bounds.
-            this.CBuffersBindInfo = new DXConstantBufferBindInfo[6];
+            // Sized for one run per buffer, the most there can be when every slot leaves a gap.
+            this.CBuffersBindInfo = new DXConstantBufferBindInfo[buffersArray.Sum(s => s.Count)];
 
             int bindInfoIndex = 0;
             for (int stageIndex = 0; stageIndex < 6; stageIndex++)
@@ -179,9 +178,8 @@ namespace WaveEngine.DirectX11
 
         private void FillShaderResourceBindingInfo(List<Tuple<LayoutElementDescription, ShaderResourceView>>[] shaderResourcesArray)
         {
-            // The six-entry limit and the run splitting follow the same rules as for constant
-            // buffers.
-            this.ShaderResourcesBindInfo = new DXShaderResourceBindInfo[6];
+            // The sizing and the run splitting follow the same rules as for constant buffers.
+            this.ShaderResourcesBindInfo = new DXShaderResourceBindInfo[shaderResourcesArray.Sum(s => s.Count)];
 
             int bindInfoIndex = 0;
             for (int stageIndex = 0; stageIndex < 6; stageIndex++)
@@ -234,9 +232,8 @@ namespace WaveEngine.DirectX11
 
         private void FillSamplerStateBindingInfo(List<Tuple<LayoutElementDescription, SamplerState>>[] samplerStateArray)
         {
-            // The six-entry limit and the run splitting follow the same rules as for constant
-            // buffers.
-            this.SamplerStateBindInfo = new DXSamplerStateBindInfo[6];
+            // The sizing and the run splitting follow the same rules as for constant buffers.
+            this.SamplerStateBindInfo = new DXSamplerStateBindInfo[samplerStateArray.Sum(s => s.Count)];
 
             int bindInfoIndex = 0;
             for (int stageIndex = 0; stageIndex < 6; stageIndex++)
@@ -297,9 +294,8 @@ namespace WaveEngine.DirectX11
                 return;
             }
 
-            // Also sized for 6 runs, though every run goes to one stage. More than 6 gaps in the
-            // slot order overflows it.
-            this.UnorderedAccessViewsBindInfo = new DXUnorderedAccessViewBindInfo[6];
+            // Also sized for one run per view; every run goes to one stage.
+            this.UnorderedAccessViewsBindInfo = new DXUnorderedAccessViewBindInfo[count];
 
             int bindInfoIndex = 0;
             int startIndex = 0;
