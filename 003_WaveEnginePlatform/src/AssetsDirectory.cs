@@ -55,8 +55,9 @@ namespace WaveEngine.Platform
         public override IEnumerable<string> EnumerateFiles(string path, string searchPattern, SearchOption option)
         {
             path = this.GetFullPath(path);
-            // Only bare file names are returned, without any folder part.
-            return Directory.GetFiles(path, searchPattern, option).Select(file => Path.GetFileName(file).Replace("\\", "/"));
+            // Names are relative to the queried path, as for directories, so files in subfolders
+            // keep their folder part, e.g. "a/b.txt".
+            return Directory.GetFiles(path, searchPattern, option).Select(file => file.Substring(path.Length + 1).Replace("\\", "/"));
         }
 
         /// <inheritdoc/>

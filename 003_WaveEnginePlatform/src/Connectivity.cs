@@ -153,12 +153,14 @@ namespace WaveEngine.Platform
         private async Task PluginUpdateNetworkAccess()
         {
             // A disconnected device is reported as None without probing. If connected but the host
-            // gives no answer within 5000 ms, access is Local; an answer gives Internet.
+            // gives no answer within 5000 ms, or the probe fails, access is Local; an answer gives
+            // Internet. The probe's end is not posted back to the caller's context, which the
+            // NetworkAccess getter may be blocking.
             if (!CrossConnectivity.Current.IsConnected)
             {
                 this.networkAccess = NetworkAccess.None;
             }
-            else if (await CrossConnectivity.Current.IsReachable(ReachabilityHost, 5000))
+            else if (await CrossConnectivity.Current.IsReachable(ReachabilityHost, 5000).ContinueWith(probe => probe.Status == TaskStatus.RanToCompletion && probe.Result, TaskScheduler.Default).ConfigureAwait(false))
             {
                 this.networkAccess = NetworkAccess.Internet;
             }

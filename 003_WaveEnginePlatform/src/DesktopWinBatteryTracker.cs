@@ -41,15 +41,16 @@ namespace WaveEngine.Platform
 
         private BatteryStates GetState(PowerState state)
         {
+            // BatteryFlag is a bit mask (Charging comes with the level's bit, and a medium level
+            // sets none); 255 alone means the status is unknown.
             switch (state.BatteryFlag)
             {
-                case BatteryFlag.NoSystemBattery: return BatteryStates.NotPresent;
-                case BatteryFlag.Charging: return BatteryStates.Charging;
-                case BatteryFlag.High:
-                case BatteryFlag.Low:
-                // For High, Low or Critical, exactly 100 percent counts as Full and anything else
-                // as Discharging.
-                case BatteryFlag.Critical: return state.BatteryLifePercent != 100 ? BatteryStates.Discharging : BatteryStates.Full;
+                case BatteryFlag.Unknown: return BatteryStates.Unknown;
+                case var flag when (flag & BatteryFlag.NoSystemBattery) != 0: return BatteryStates.NotPresent;
+                case var flag when (flag & BatteryFlag.Charging) != 0: return BatteryStates.Charging;
+                // For High, Low, Critical or a medium level, exactly 100 percent counts as Full
+                // and anything else as Discharging.
+                case var flag when (flag & ~(BatteryFlag.High | BatteryFlag.Low | BatteryFlag.Critical)) == 0: return state.BatteryLifePercent != 100 ? BatteryStates.Discharging : BatteryStates.Full;
                 default: return BatteryStates.Unknown;
             }
         }

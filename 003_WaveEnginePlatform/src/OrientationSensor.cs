@@ -38,15 +38,15 @@ namespace WaveEngine.Platform
             {
                 try
                 {
-                    Xamarin.Essentials.OrientationSensor.Start(SensorSpeed.Game);
-                    Xamarin.Essentials.OrientationSensor.ReadingChanged += this.OrientationSensor_ReadingChanged;
-                    DeviceDisplay.MainDisplayInfoChanged += this.DeviceDisplay_MainDisplayInfoChanged;
-
                     // Both corrections must exist before the first reading is processed. They are
                     // computed from the rotation at start time.
                     var currentOrientation = DeviceDisplay.MainDisplayInfo.Rotation;
                     this.CalculatePreOrientationOffset(currentOrientation);
                     this.CalculatePostOrientationOffset(currentOrientation);
+
+                    Xamarin.Essentials.OrientationSensor.Start(SensorSpeed.Game);
+                    Xamarin.Essentials.OrientationSensor.ReadingChanged += this.OrientationSensor_ReadingChanged;
+                    DeviceDisplay.MainDisplayInfoChanged += this.DeviceDisplay_MainDisplayInfoChanged;
 
                     this.IsStarted = true;
                 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using WaveEngine.Common;
 using WaveEngine.Platform;
 using Xunit;
@@ -56,6 +57,17 @@ namespace WaveEngine.Platform.Tests
                 Assert.Equal(NetworkAccess.None, connectivity.NetworkAccess);
                 Assert.Empty(connectivity.ConnectionProfiles);
             }
+
+            // Read on a UI thread, whose context runs nothing while the getter blocks it.
+            var uiThread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+                using var onUiThread = new Connectivity();
+                _ = onUiThread.NetworkAccess;
+            });
+            uiThread.IsBackground = true;
+            uiThread.Start();
+            Assert.True(uiThread.Join(TimeSpan.FromSeconds(15)), "NetworkAccess deadlocked on a thread with a synchronization context");
         }
 
         [Fact]
@@ -108,6 +120,7 @@ namespace WaveEngine.Platform.Tests
                 Assert.Equal(new[] { "sub", "sub/deep" }, assets.EnumerateDirectories(string.Empty, "*", SearchOption.AllDirectories).OrderBy(d => d));
                 Assert.Equal(new[] { "deep" }, assets.EnumerateDirectories("sub/", "*", SearchOption.TopDirectoryOnly));
                 Assert.Equal(new[] { "b.txt" }, assets.EnumerateFiles("sub", "*.txt", SearchOption.TopDirectoryOnly));
+                Assert.Equal(new[] { "a.txt", "sub/b.txt" }, assets.EnumerateFiles(string.Empty, "*.txt", SearchOption.AllDirectories).OrderBy(f => f));
                 Assert.True(assets.Exists("a.txt"));
                 Assert.True(assets.Exists("sub/b.txt"));
                 Assert.False(assets.Exists("sub"));
@@ -123,6 +136,13 @@ namespace WaveEngine.Platform.Tests
             finally
             {
                 Directory.Delete(root, true);
+            }
+        }
+
+        private sealed class BlockedContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
             }
         }
     }
