@@ -88,6 +88,7 @@ namespace RalriBex.Recast.Wpf.Controls
 
             renderTarget?.Dispose();
             d9device?.Dispose();
+            direct3d?.Dispose();
             d11device?.Dispose();
         }
 
