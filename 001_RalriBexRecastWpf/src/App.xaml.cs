@@ -128,14 +128,15 @@ namespace RalriBex.Recast.Wpf
             AppHost.Dispose();
         }
 
-        protected override async void OnExit(ExitEventArgs e)
+        protected override void OnExit(ExitEventArgs e)
         {
             base.OnExit(e);
 
-            // If the window closes first, the host is still running and is stopped here. The check
+            // If the window closes first, the host is still running and is stopped here; the exit
+            // waits for it, so the process does not end while the services are stopping. The check
             // skips a second stop when the shutdown began on the host side.
             if (appLifetime?.ApplicationStopped.IsCancellationRequested != true)
-                await AppHost.StopAsync();
+                AppHost.StopAsync().GetAwaiter().GetResult();
         }
     }
 }

@@ -34,6 +34,14 @@ namespace RalriBex.Recast.Wpf.Tests
             int fasterSwings = CountMinima(Run(effect, ones));
 
             Assert.InRange(fasterSwings, (2 * swings) - 2, (2 * swings) + 2);
+
+            // A minute on, the gain still swings as fast.
+            for (int second = 0; second < 60; second++)
+            {
+                Run(effect, ones);
+            }
+
+            Assert.InRange(CountMinima(Run(effect, ones)), fasterSwings - 2, fasterSwings + 2);
         }
 
         [Fact]
@@ -113,6 +121,34 @@ namespace RalriBex.Recast.Wpf.Tests
             var settled = output.Skip(Rate / 2).ToArray();
             Assert.InRange(Frequency(settled), 290, 310);
             Assert.InRange(Rms(settled), Rms(input) * 0.9, Rms(input) * 1.1);
+        }
+
+        [Fact]
+        public void BackgroundAudioFileOfAnotherFormatLoopsAtItsOwnLevel()
+        {
+            var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"recast-{Guid.NewGuid()}.wav");
+            using (var writer = new NAudio.Wave.WaveFileWriter(file, NAudio.Wave.WaveFormat.CreateIeeeFloatWaveFormat(Rate, 1)))
+            {
+                writer.WriteSamples(Enumerable.Repeat(0.5f, Rate / 10).ToArray(), 0, Rate / 10);
+            }
+
+            var effect = new RalriBex.Recast.Wpf.Effects.TestAudioEffect();
+            try
+            {
+                var parameters = RalriBex.Recast.Wpf.Effects.TestAudioEffect.Parameters().ToList();
+                effect.SetParameters(parameters);
+                effect.SetFormat(AudioFormat.Default());
+                ((FileEffectParameter)parameters[0]).Value = file;
+
+                var output = Run(effect, new float[Rate / 2]);
+
+                Assert.All(output, s => Assert.Equal(0.25f, s, 4));
+            }
+            finally
+            {
+                effect.Dispose();
+                System.IO.File.Delete(file);
+            }
         }
 
         private (IAudioEffect Effect, Effect Entry) Create(string id)

@@ -56,9 +56,8 @@ namespace RalriBex.Recast.Wpf.Effects
             if (fileParameter != null && fileParameter.Value != null && File.Exists(fileParameter.Value))
             {
 
-                // The extension check is case-sensitive, so anything other than ".mp3" is opened
-                // as WAV.
-                if (Path.GetExtension(fileParameter.Value) == ".mp3")
+                // ".mp3" in any letter case is opened as MP3, anything else as WAV.
+                if (string.Equals(Path.GetExtension(fileParameter.Value), ".mp3", StringComparison.OrdinalIgnoreCase))
                 {
                     fileStream = new Mp3FileReader(fileParameter.Value);
                 }
@@ -90,7 +89,7 @@ namespace RalriBex.Recast.Wpf.Effects
                 {
                     if (fileProvider != null)
                     {
-                        effect.RemoveMixerInput(fileProvider);
+                        effect.RemoveMixerInput(finalFileProvider);
                     }
 
                     fileStream.CurrentTime = TimeSpan.Zero;

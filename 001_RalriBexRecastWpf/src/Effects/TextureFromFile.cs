@@ -126,6 +126,9 @@ public class TextureFromFile : IDisposable
         }
         catch
         {
+            // A picture that cannot be decoded gives the blank texture, as a missing file does.
+            var textureDesc = WE.TextureDescription.CreateTexture2DDescription(1, 1);
+            this.Texture2D = this.graphicsContext.Factory.CreateTexture(ref textureDesc);
         }
     }
 
@@ -166,7 +169,8 @@ public class TextureFromFile : IDisposable
         // The data comes from the byte stream, and the URL only tells the engine the file name.
         this.mediaEngineEx.SetSourceFromByteStream(this.stream, uri.AbsoluteUri);
 
-        // Waits at most one second for CanPlay. On timeout it only logs a message and carries on.
+        // Waits at most one second for CanPlay. On timeout it logs a message, and the engine then
+        // reports no video size.
         if (!this.eventReadyToPlay.WaitOne(1000))
         {
             Console.WriteLine("Unexpected error: Unable to play this file");
@@ -174,6 +178,15 @@ public class TextureFromFile : IDisposable
 
         int width, height;
         this.mediaEngine.GetNativeVideoSize(out width, out height);
+        // With no video size (not ready in time, or no video stream) the file is not played, and
+        // the blank texture stands in for it.
+        if (width == 0 || height == 0)
+        {
+            var textureDesc = WE.TextureDescription.CreateTexture2DDescription(1, 1);
+            this.Texture2D = this.graphicsContext.Factory.CreateTexture(ref textureDesc);
+            return;
+        }
+
         this.mediaEngineEx.Play();
 
         var texture2DDescription = new Texture2DDescription()

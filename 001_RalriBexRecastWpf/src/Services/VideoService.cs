@@ -66,6 +66,7 @@ namespace RalriBex.Recast.Wpf.Services
             // Each effect takes the previous effect's output, so list order sets processing order;
             // with no effects the raw texture is copied.
             var processedTexture = texture;
+            IVideoRenderer[] renderersToDraw;
             lock (this.renderLock)
             {
                 for (int i = 0; i < this.effects.Count; i++)
@@ -77,13 +78,15 @@ namespace RalriBex.Recast.Wpf.Services
                 {
                     this.renderers[i].CopyResource(processedTexture);
                 }
+
+                renderersToDraw = this.renderers.ToArray();
             }
 
             // Render requests are made outside the lock so rendering does not hold up the next
-            // frame. This loop reads the list unlocked.
-            for (int i = 0; i < this.renderers.Count; i++)
+            // frame. They go to the renderers copied under the lock.
+            for (int i = 0; i < renderersToDraw.Length; i++)
             {
-                this.renderers[i].RequestRender();
+                renderersToDraw[i].RequestRender();
             }
         }
 

@@ -42,8 +42,8 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
             spl0 *= (float)m;
             spl1 *= (float)m;
 
-            // t grows without wrap, so float precision of the sine slowly drops over long runs.
-            this.t += this.x;
+            // t wraps at pi, one period of sin(2t), so its float steps stay fine over long runs.
+            this.t = (this.t + this.x) % (float)Math.PI;
         }
 
         public static IEnumerable<IEffectParameter> Parameters()
