@@ -4,6 +4,7 @@ using System.Linq;
 using RalriBex.Recast.Wpf.Effects;
 using RalriBex.Recast.Wpf.Effects.Audio;
 using RalriBex.Recast.Wpf.Effects.Image;
+using RalriBex.Recast.Wpf.Models.Parameters;
 using RalriBex.Recast.Wpf.Services;
 using Xunit;
 
@@ -77,6 +78,19 @@ namespace RalriBex.Recast.Wpf.Tests
                 var effect = service.CreateAudioEffect(entry);
                 Assert.Equal(AudioTypes[entry.Id], effect?.GetType());
                 (effect as IDisposable)?.Dispose();
+            }
+        }
+
+        [Fact]
+        public void AFileChosenBeforeTheFirstFrameWaitsForTheDevice()
+        {
+            var service = AppDataFolder.StartedEffectsService();
+
+            foreach (var id in new[] { "BackgroundMask", "greenScreen", "overlay" })
+            {
+                var entry = service.GetVideoEffects().Single(e => e.Id == id);
+                using var effect = service.CreateVideoEffect(entry);
+                entry.Parameters.OfType<FileEffectParameter>().Single().Value = "background.png";
             }
         }
     }

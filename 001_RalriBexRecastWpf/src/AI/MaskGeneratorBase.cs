@@ -84,6 +84,11 @@ namespace RalriBex.Recast.Wpf.AI
 
             this.stagingTexture = null;
 			this.maskTexture2D = null;
+
+            Marshal.FreeHGlobal(this.in_d);
+            Marshal.FreeHGlobal(this.model_d);
+            Marshal.FreeHGlobal(this.out_d);
+            this.in_d = this.model_d = this.out_d = IntPtr.Zero;
         }
 
         public int GetModelWidth()

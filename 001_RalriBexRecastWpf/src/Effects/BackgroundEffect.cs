@@ -40,6 +40,7 @@ namespace RalriBex.Recast.Wpf.Effects
         private TextureCropResizeHelpers textureCropResizeHelpers;
         private TexturePostprocessing texturePostprocessing;
         private SamplerState sampler;
+        private Shader maskComputeShaderState;
 
         /// <summary>
         /// Called on each format change. The device and background texture are created only once.
@@ -129,6 +130,7 @@ namespace RalriBex.Recast.Wpf.Effects
             this.inputTexture2D = DX11Texture.FromDirectXTexture(this.graphicsContext, this.inputNativeTexture.NativePointer);
 
             var samplerLinear = SamplerStates.AnisotropicClamp;
+            this.sampler?.Dispose();
             this.sampler = this.graphicsContext.Factory.CreateSamplerState(ref samplerLinear);
 
             UpdateComputePipeline();
@@ -165,7 +167,8 @@ namespace RalriBex.Recast.Wpf.Effects
             // size. For example, 1280x720 gives 160x90 groups.
             this.threadGroupCount = (this.inputTexture2D.Description.Width, this.inputTexture2D.Description.Height);
 
-            Shader maskComputeShaderState =      this.mask_generator.CreateMaskShader(this.graphicsContext);
+            this.maskComputeShaderState?.Dispose();
+            this.maskComputeShaderState = this.mask_generator.CreateMaskShader(this.graphicsContext);
             var computePipelineDescription = new ComputePipelineDescription()
             {
                 shaderDescription = new ComputeShaderStateDescription()
@@ -230,11 +233,12 @@ namespace RalriBex.Recast.Wpf.Effects
 
         /// <summary>
         /// A new background is loaded before the old one is disposed, and the resource set is
-        /// rebuilt so it no longer refers to the disposed texture.
+        /// rebuilt so it no longer refers to the disposed texture. Before the first SetFormat there
+        /// is no device yet; Initialize then loads the chosen file.
         /// </summary>
         private void FileParameter_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(FileEffectParameter.Value))
+            if (e.PropertyName == nameof(FileEffectParameter.Value) && initilized)
             {
                 var texture = new TextureFromFile(graphicsContext, fileParameter?.Value);
                 backgroundTexture2D?.Dispose();
@@ -268,6 +272,8 @@ namespace RalriBex.Recast.Wpf.Effects
             inputTexture2D?.Dispose();
             computeResourceSet?.Dispose();
             computePipeline?.Dispose();
+            sampler?.Dispose();
+            maskComputeShaderState?.Dispose();
             commandQueue?.Dispose();
             graphicsContext?.Dispose();
 
@@ -279,6 +285,8 @@ namespace RalriBex.Recast.Wpf.Effects
             inputTexture2D = null;
             computeResourceSet = null;
             computePipeline = null;
+            sampler = null;
+            maskComputeShaderState = null;
             commandQueue = null;
             graphicsContext = null;
         }

@@ -23,6 +23,8 @@ public class TestWaveEngineEffect : IVideoEffect
     private DX11GraphicsContext graphicsContext;
     private ResourceSet computeResourceSet;
     private ComputePipelineState computePipeline;
+    private WaveEngine.Common.Graphics.SamplerState samplerState;
+    private Shader shader;
     private ShaderDescription shaderDescriptor;
     private CommandQueue commandQueue;
 
@@ -127,7 +129,8 @@ public class TestWaveEngineEffect : IVideoEffect
         this.computePipeline?.Dispose();
 
         var desc = SamplerStates.LinearClamp;
-        var samplerState = this.graphicsContext.Factory.CreateSamplerState(ref desc);
+        this.samplerState?.Dispose();
+        this.samplerState = this.graphicsContext.Factory.CreateSamplerState(ref desc);
 
         // Element order must match the set below and the shader registers: t0 input, t1
         // background, t2 mask, u0 output, s0 sampler.
@@ -151,7 +154,8 @@ public class TestWaveEngineEffect : IVideoEffect
 
         this.computeResourceSet = this.graphicsContext.Factory.CreateResourceSet(ref computeResourceSetDescription);
 
-        var shader = this.graphicsContext.Factory.CreateShader(ref this.shaderDescriptor);
+        this.shader?.Dispose();
+        this.shader = this.graphicsContext.Factory.CreateShader(ref this.shaderDescriptor);
         var computePipelineDescription = new ComputePipelineDescription()
         {
             shaderDescription = new ComputeShaderStateDescription
@@ -213,7 +217,8 @@ public class TestWaveEngineEffect : IVideoEffect
 
     private void FileParameter_PropertyChanged (object sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(FileEffectParameter.Value))
+        // Before the first SetFormat there is no device yet; Initilize then loads the chosen file.
+        if (e.PropertyName == nameof(FileEffectParameter.Value) && this.initilized)
         {
             // The new texture is built before the old one is disposed. The pipeline is then
             // rebuilt because the resource set still references the old texture.
@@ -256,6 +261,8 @@ public class TestWaveEngineEffect : IVideoEffect
         this.inputTexture2D?.Dispose();
         this.computeResourceSet?.Dispose();
         this.computePipeline?.Dispose();
+        this.samplerState?.Dispose();
+        this.shader?.Dispose();
         this.commandQueue?.Dispose();
         // The context goes last, after everything created from it.
         this.graphicsContext?.Dispose();
@@ -269,6 +276,8 @@ public class TestWaveEngineEffect : IVideoEffect
         this.inputTexture2D = null;
         this.computeResourceSet = null;
         this.computePipeline = null;
+        this.samplerState = null;
+        this.shader = null;
         this.commandQueue = null;
         this.graphicsContext = null;
     }

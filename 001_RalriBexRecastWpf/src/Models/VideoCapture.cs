@@ -43,13 +43,13 @@ namespace RalriBex.Recast.Wpf.Models
 
         public async void UpdateCurrentCupture()
         {
-            // Stop runs before the semaphore is taken, so two overlapping calls can interleave
-            // here, and the semaphore only serialises the setup below.
-            await Stop();
-
+            // Stop runs under the semaphore with the setup, so an overlapping call waits until
+            // this one has finished before it stops the capture.
             await updateCaptureSemaphore.WaitAsync();
             try
             {
+                await Stop();
+
                 mediaCapture = new MediaCapture();
                 mediaCapture.Failed += MediaCapture_Failed;
 
@@ -77,9 +77,9 @@ namespace RalriBex.Recast.Wpf.Models
             }
             catch (Exception)
             {
-                updateCaptureSemaphore.Release();
                 // Stop disposes the capture when it has one and then raises Stopped.
                 await Stop();
+                updateCaptureSemaphore.Release();
             }
         }
 
@@ -116,8 +116,8 @@ namespace RalriBex.Recast.Wpf.Models
             // ARGB32 is the output subtype requested from the frame reader, whatever the camera's
             // native subtype is.
             VideoFormat.Format = global::Windows.Media.MediaProperties.MediaEncodingSubtypes.Argb32;
-            // Only the numerator is kept, so 30000/1001 is reported as 30000.
-            VideoFormat.FrameRate = (int)colorFrameSource.CurrentFormat.FrameRate.Numerator;
+            // The rate is rounded to whole frames per second, so 30000/1001 is reported as 30.
+            VideoFormat.FrameRate = (int)Math.Round((double)colorFrameSource.CurrentFormat.FrameRate.Numerator / colorFrameSource.CurrentFormat.FrameRate.Denominator);
             VideoFormat.Width = (int)colorFrameSource.CurrentFormat.VideoFormat.Width;
             VideoFormat.Height = (int)colorFrameSource.CurrentFormat.VideoFormat.Height;
 

@@ -95,11 +95,12 @@ namespace RalriBex.Recast.Wpf.Effects.Image
 
         /// <summary>
         /// The new texture is built before the old one is disposed. The pipeline is then rebuilt
-        /// because the resource set still points at the old texture.
+        /// because the resource set still points at the old texture. Before the first SetFormat
+        /// there is no device yet; Initilize then loads the chosen file.
         /// </summary>
         private void FileParameter_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(DoubleEffectParameter.Value))
+            if (e.PropertyName == nameof(DoubleEffectParameter.Value) && this.graphicsContext != null)
             {
                 var newBackgroud = new TextureFromFile(this.graphicsContext, fileParameter?.Value);
                 this.background?.Dispose();

@@ -137,7 +137,8 @@ namespace RalriBex.Recast.Wpf.Effects.Image
         /// </summary>
         private void FileParameter_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(FileEffectParameter.Value))
+            // Before the first SetFormat there is no device yet; Initilize then loads the chosen file.
+            if (e.PropertyName == nameof(FileEffectParameter.Value) && this.graphicsContext != null)
             {
                 var newOverlay = new TextureFromFile(this.graphicsContext, fileParameter.Value);
                 this.overlayTexture2D?.Dispose();
