@@ -115,10 +115,11 @@ namespace RalriBex.Recast.Wpf.Controls
         public override void OnApplyTemplate()
         {
             base.OnApplyTemplate();
-            // Each template application creates a new image, so the previous host's source is
-            // cleared first.
+            // Each template application creates a new image, so the previous image stops rendering
+            // and the previous host's source is cleared first.
             if (this.imageHost != null)
             {
+                this.videoService?.RemoveRenderer(this.imageHostSource);
                 this.imageHost.Source = null;
             }
 

@@ -66,6 +66,7 @@ namespace RalriBex.Recast.Wpf.Models
             // The WaveIn device is picked by its product name being part of the device name; the
             // first match wins.
             var capability = capabilities.FirstOrDefault((x) => this.device?.Name.Contains(x.Item2.ProductName) ?? false);
+            this.mmDevice?.Dispose();
             this.mmDevice = this.enumerator.EnumerateAudioEndPoints(NAudio.CoreAudioApi.DataFlow.Capture, NAudio.CoreAudioApi.DeviceState.Active).FirstOrDefault((x) => this.device?.Id.Contains(x.ID) ?? false);
 
             // With no match the default tuple has a null ProductName and no capture is started.
@@ -198,6 +199,11 @@ namespace RalriBex.Recast.Wpf.Models
             // The original volume and mute state are restored on every stop, including restarts;
             // they are saved again when capture resumes.
             RestoreDeviceVolume();
+            if (disposeWasapiCapture)
+            {
+                this.mmDevice?.Dispose();
+                this.mmDevice = null;
+            }
 
             this.updateCaptureSemaphore.Release();
 

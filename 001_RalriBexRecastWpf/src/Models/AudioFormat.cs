@@ -6,10 +6,10 @@ namespace RalriBex.Recast.Wpf.Models
     public class AudioFormat
     {
         /// <summary>
-        /// This is sample rate times bits per sample and does not include the channel count, so
-        /// 48000 Hz at 32 bits gives 1,536,000 for any number of channels.
+        /// Sample rate times bits per sample times channels, so 48000 Hz at 32 bits in stereo gives
+        /// 3,072,000.
         /// </summary>
-        public uint Bitrate => SampleRate * BitsPerSample;
+        public uint Bitrate => SampleRate * BitsPerSample * ChannelCount;
 
         public uint BitsPerSample { get; set; }
 

@@ -30,9 +30,9 @@ namespace RalriBex.Recast.Wpf.Services
 
         public void SetAudioCapture(AudioCapture capture)
         {
-            // Choosing the same device again keeps the current subscriptions; a null capture
-            // compares equal to any capture whose device id is null.
-            if (this.capture?.DeviceId == capture?.DeviceId)
+            // Choosing the same device again keeps the current subscriptions; a null capture only
+            // matches a null capture, not one for the default device, whose id is null.
+            if (this.capture?.DeviceId == capture?.DeviceId && (this.capture is null) == (capture is null))
             {
                 return;
             }

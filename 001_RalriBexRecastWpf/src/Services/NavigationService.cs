@@ -243,7 +243,7 @@ namespace RalriBex.Recast.Wpf.Services
                 var processes = from p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(processPath))
                                 where
                                     p.Id != currentProcess.Id &&
-                                    currentProcess.MainModule.FileName == processPath
+                                    p.MainModule.FileName == processPath
                                 select p;
 
                 if (processes.Any())

@@ -78,12 +78,16 @@ namespace RalriBex.Recast.Wpf.Services
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(this.settingsFilePath));
 
-                using (var settingsStream = File.Create(this.settingsFilePath))
+                // Written beside the file and then moved over it, so a failed save keeps the last
+                // saved settings.
+                using (var settingsStream = File.Create(this.settingsFilePath + ".tmp"))
                 {
                     await JsonSerializer.SerializeAsync(settingsStream, this, this.options);
                     await settingsStream.FlushAsync();
 
                 }
+
+                File.Move(this.settingsFilePath + ".tmp", this.settingsFilePath, true);
             }
             catch (Exception)
             {

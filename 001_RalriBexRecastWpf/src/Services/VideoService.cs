@@ -31,8 +31,9 @@ namespace RalriBex.Recast.Wpf.Services
 
         public void SetVideoCapture(VideoCapture capture)
         {
-            // Setting the same device again is a no-op; two nulls also compare equal.
-            if (this.capture?.DeviceId == capture?.DeviceId)
+            // Setting the same device again is a no-op; a null capture only matches a null capture,
+            // not one with a null device id.
+            if (this.capture?.DeviceId == capture?.DeviceId && (this.capture is null) == (capture is null))
             {
                 return;
             }

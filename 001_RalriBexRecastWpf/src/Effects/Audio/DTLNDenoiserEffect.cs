@@ -160,6 +160,7 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
             if (this.outputBuffer != null)
             {
                 ArrayPool<byte>.Shared.Return(outputBuffer);
+                this.outputBuffer = null;
             }
 
             this.denoiser?.Dispose();

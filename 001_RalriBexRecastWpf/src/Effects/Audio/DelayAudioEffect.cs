@@ -40,7 +40,8 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
         private void UpdateParameters()
         {
             // Milliseconds to frames, e.g. 200 ms at 48000 Hz gives 9600 frames.
-            delaylen = MathF.Min((delay.Value * sampleRate / 1000), 500000);
+            // The interleaved buffer holds two samples a frame, so it holds half its length in frames.
+            delaylen = MathF.Min((delay.Value * sampleRate / 1000), buffer.Length / 2);
             // Decibels to linear gain at about 6 dB per doubling, e.g. the -5 dB feedback gives
             // 2^(-5/6) ≈ 0.56.
             wetmix = MathF.Pow(2, feedback / 6.0F);
