@@ -178,10 +178,11 @@ public class TextureFromFile : IDisposable
 
         int width, height;
         this.mediaEngine.GetNativeVideoSize(out width, out height);
-        // With no video size (not ready in time, or no video stream) the file is not played, and
-        // the blank texture stands in for it.
+        // With no video size (not ready in time, or no video stream) the file is not played: the
+        // engine is released, so Update skips it, and the blank texture stands in for it.
         if (width == 0 || height == 0)
         {
+            this.mediaEngine.Dispose();
             var textureDesc = WE.TextureDescription.CreateTexture2DDescription(1, 1);
             this.Texture2D = this.graphicsContext.Factory.CreateTexture(ref textureDesc);
             return;
