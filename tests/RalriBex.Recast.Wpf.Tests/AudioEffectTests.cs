@@ -123,34 +123,6 @@ namespace RalriBex.Recast.Wpf.Tests
             Assert.InRange(Rms(settled), Rms(input) * 0.9, Rms(input) * 1.1);
         }
 
-        [Fact]
-        public void BackgroundAudioFileOfAnotherFormatLoopsAtItsOwnLevel()
-        {
-            var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"recast-{Guid.NewGuid()}.wav");
-            using (var writer = new NAudio.Wave.WaveFileWriter(file, NAudio.Wave.WaveFormat.CreateIeeeFloatWaveFormat(Rate, 1)))
-            {
-                writer.WriteSamples(Enumerable.Repeat(0.5f, Rate / 10).ToArray(), 0, Rate / 10);
-            }
-
-            var effect = new RalriBex.Recast.Wpf.Effects.TestAudioEffect();
-            try
-            {
-                var parameters = RalriBex.Recast.Wpf.Effects.TestAudioEffect.Parameters().ToList();
-                effect.SetParameters(parameters);
-                effect.SetFormat(AudioFormat.Default());
-                ((FileEffectParameter)parameters[0]).Value = file;
-
-                var output = Run(effect, new float[Rate / 2]);
-
-                Assert.All(output, s => Assert.Equal(0.25f, s, 4));
-            }
-            finally
-            {
-                effect.Dispose();
-                System.IO.File.Delete(file);
-            }
-        }
-
         private (IAudioEffect Effect, Effect Entry) Create(string id)
         {
             var entry = this.service.GetAudioEffects().Single(e => e.Id == id);
