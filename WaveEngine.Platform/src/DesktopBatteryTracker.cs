@@ -61,7 +61,7 @@ namespace WaveEngine.Platform
             // Events fire only when a value differs from what the owning Battery currently holds.
             if (this.battery.ChargeLevel != chargeLevel || this.battery.PowerSource != powerSource || this.battery.State != state)
             {
-                this.BatteryInfoChanged?.Invoke(this, new BatteryInfoChangedEventArgs((double)chargeLevel, (BatteryState)state, (BatteryPowerSource)powerSource));
+                this.BatteryInfoChanged?.Invoke(this, new BatteryInfoChangedEventArgs(chargeLevel, (BatteryState)state, (BatteryPowerSource)powerSource));
             }
 
             if (this.battery.EnergySaverStatus != energySaver)
