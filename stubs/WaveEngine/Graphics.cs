@@ -1,7 +1,7 @@
 // Stand-in for the engine core: WaveEngine.Common.Graphics, with only the types and members that
-// 002's backend and the app's video effects use. Abstract bases, descriptions, enums and presets;
-// no rendering of its own (the DX11 backend in 002 does the work). Enums that 002 casts straight to
-// Direct3D 11 or DXGI enums keep those numbers.
+// the DX11 backend and the app's video effects use. Abstract bases, descriptions, enums and presets;
+// no rendering of its own (the DX11 backend, WaveEngine.DirectX11, does the work). Enums that the
+// backend casts straight to Direct3D 11 or DXGI enums keep those numbers.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
