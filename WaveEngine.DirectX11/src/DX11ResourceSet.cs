@@ -123,8 +123,8 @@ namespace WaveEngine.DirectX11
 
                 // Empty stages add no bind info, so the final array only holds stages that have
                 // buffers.
-                var buffersLenght = buffers.Count;
-                if (buffersLenght == 0)
+                var buffersLength = buffers.Count;
+                if (buffersLength == 0)
                 {
                     continue;
                 }
@@ -139,7 +139,7 @@ namespace WaveEngine.DirectX11
                 int count = 1;
                 uint previousSlot = startSlot;
 
-                for (int i = 1; i < buffersLenght; i++)
+                for (int i = 1; i < buffersLength; i++)
                 {
                     currentSlot = buffers[i].Item1.Slot;
 
