@@ -295,12 +295,12 @@ namespace WaveEngine.DirectX11
         /// <inheritdoc/>
         public override void SetVertexBuffer(uint slot, Common.Graphics.Buffer buffer, uint offset)
         {
-            var buffers = (buffer as DX11Buffer).NativeBuffer;
+            var nativeBuffer = (buffer as DX11Buffer).NativeBuffer;
             // A graphics pipeline state must be set before this call, because the stride for the
             // slot comes from its VertexStrides.
-            var strides = (this.currentPipelineState as DX11GraphicsPipelineState).VertexStrides[slot];
+            var stride = (this.currentPipelineState as DX11GraphicsPipelineState).VertexStrides[slot];
 
-            this.DXDeviceContext.InputAssembler.SetVertexBuffers((int)slot, new VertexBufferBinding(buffers, strides, (int)offset));
+            this.DXDeviceContext.InputAssembler.SetVertexBuffers((int)slot, new VertexBufferBinding(nativeBuffer, stride, (int)offset));
         }
 
         /// <inheritdoc/>
@@ -419,7 +419,7 @@ namespace WaveEngine.DirectX11
         {
             if ((argBuffer.Description.Flags & BufferFlags.IndirectBuffer) == 0)
             {
-                this.GraphicsContext.ValidationLayer?.Notify("DX11", $"DrawIndexedInstancedIndirect must be an argBuffer with IndirectBuffer flag", ValidationLayer.Severity.Error);
+                this.GraphicsContext.ValidationLayer?.Notify("DX11", "DrawIndexedInstancedIndirect must be an argBuffer with IndirectBuffer flag", ValidationLayer.Severity.Error);
             }
 
             var buffer = (argBuffer as DX11Buffer).NativeBuffer;
@@ -656,7 +656,7 @@ namespace WaveEngine.DirectX11
                     DX11CommandBuffer.SetConstantBufferByStageIndex[bindInfo.StageIndex](dXDeviceContext, bindInfo.StartSlot, null);
                     if (bindInfo.SlotCount > 1)
                     {
-                        DX11CommandBuffer.SetConstantBufferByStageIndex[bindInfo.StageIndex](dXDeviceContext, bindInfo.StartSlot + (int)bindInfo.SlotCount - 1, null);
+                        DX11CommandBuffer.SetConstantBufferByStageIndex[bindInfo.StageIndex](dXDeviceContext, bindInfo.StartSlot + bindInfo.SlotCount - 1, null);
                     }
                 }
 

@@ -156,7 +156,7 @@ namespace WaveEngine.DirectX11
                 blendDesc.RenderTarget[i].SourceAlphaBlend = (SharpDX.Direct3D11.BlendOption)targets[i].SourceBlendAlpha;
                 blendDesc.RenderTarget[i].DestinationAlphaBlend = (SharpDX.Direct3D11.BlendOption)targets[i].DestinationBlendAlpha;
                 blendDesc.RenderTarget[i].AlphaBlendOperation = (SharpDX.Direct3D11.BlendOperation)targets[i].BlendOperationAlpha;
-                blendDesc.RenderTarget[i].RenderTargetWriteMask = (ColorWriteMaskFlags)(byte)targets[i].ColorWriteChannels;
+                blendDesc.RenderTarget[i].RenderTargetWriteMask = (ColorWriteMaskFlags)targets[i].ColorWriteChannels;
             }
 
             return new BlendState(this.DXGraphicsContext.DXDevice, blendDesc);
