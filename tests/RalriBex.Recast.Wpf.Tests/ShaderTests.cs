@@ -16,7 +16,7 @@ namespace RalriBex.Recast.Wpf.Tests
         public void EveryShaderTheCodeNamesCompiles()
         {
             var root = FindRepositoryRoot();
-            var source = Path.Combine(root, "001_RalriBexRecastWpf", "src");
+            var source = Path.Combine(root, "RalriBex.Recast.Wpf", "src");
             var paths = Directory.GetFiles(source, "*.cs", SearchOption.AllDirectories)
                 .SelectMany(file => Regex.Matches(File.ReadAllText(file), "@?\"([^\"]+\\.fx)\"").Select(m => m.Groups[1].Value))
                 .Select(path => path.Replace("\\\\", "/").Replace('\\', '/'))
