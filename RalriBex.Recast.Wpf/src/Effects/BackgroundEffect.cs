@@ -62,7 +62,7 @@ namespace RalriBex.Recast.Wpf.Effects
 
             // The mask generator is replaced rather than reused, so its mask texture is new and
             // the helpers below must be rebuilt after it.
-            mask_generator = new AI.RalriBex.Recast.Wpf.AI.DeconvMaskGeneratorOnnx();
+            mask_generator = new DeconvMaskGeneratorOnnx();
             mask_generator.Initialize(graphicsContext); // graphics context db mmust already be set
 
             // This must run after the mask generator is created, because the compute resource set

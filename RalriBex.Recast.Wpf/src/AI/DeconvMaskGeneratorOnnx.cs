@@ -1,4 +1,4 @@
-namespace RalriBex.Recast.Wpf.AI.RalriBex.Recast.Wpf.AI
+namespace RalriBex.Recast.Wpf.AI
 {
     /// <summary>
     /// Deconvolution model with a 128 by 128 input and output, paired with its own matting shader.
