@@ -145,7 +145,7 @@ namespace RalriBex.Recast.Wpf.AI
         /// Keeps a CPU-readable copy target matching the input size; it is recreated only when
         /// width or height change, so format changes alone do not rebuild it.
         /// </summary>
-        internal void RefreshStaggingTexture(Texture2D texture)
+        internal void RefreshStagingTexture(Texture2D texture)
 		{
 			if (this.stagingTexture == null
 			|| texture.Description.Width != this.stagingTexture.Description.Width

@@ -43,7 +43,7 @@ namespace RalriBex.Recast.Wpf.AI
             computeWatch.Restart();
             inMemoryWatch.Restart();
 
-            this.RefreshStaggingTexture(input);
+            this.RefreshStagingTexture(input);
             // Copies the frame into the staging texture and flushes so the copy is submitted
             // before mapping for reading.
             input.Device.ImmediateContext.CopyResource(input, this.stagingTexture);

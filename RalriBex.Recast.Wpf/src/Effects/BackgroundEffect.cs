@@ -25,7 +25,7 @@ namespace RalriBex.Recast.Wpf.Effects
     public class BackgroundEffect : IVideoEffect
     {
         private (uint, uint) threadGroupCount;
-        private bool initilized;
+        private bool initialized;
         private DX11GraphicsContext graphicsContext;
         private ResourceSet computeResourceSet;
         private ComputePipelineState computePipeline;
@@ -48,10 +48,10 @@ namespace RalriBex.Recast.Wpf.Effects
         /// </summary>
         public void SetFormat(VideoFormat format)
         {
-            if (!initilized)
+            if (!initialized)
             {
                 Initialize();
-                initilized = true;
+                initialized = true;
             }
 
             if (mask_generator != null)
@@ -67,7 +67,7 @@ namespace RalriBex.Recast.Wpf.Effects
 
             // This must run after the mask generator is created, because the compute resource set
             // binds the generator's mask texture.
-            UpdateReourceSet(new Size2(format.Width, format.Height));
+            UpdateResourceSet(new Size2(format.Width, format.Height));
             textureCropResizeHelpers = new TextureCropResizeHelpers(graphicsContext, inputTexture2D, new Vector2(format.Width, format.Height), new Vector2(mask_generator.GetModelWidth(), mask_generator.GetModelHeight()));
             texturePostprocessing    = new TexturePostprocessing(graphicsContext, mask_generator.GetMaskTexture());
         }
@@ -87,7 +87,7 @@ namespace RalriBex.Recast.Wpf.Effects
         /// Frees and recreates the input and output textures at the new size, then rebuilds the
         /// pipeline that binds them.
         /// </summary>
-        private void UpdateReourceSet(Size2 size)
+        private void UpdateResourceSet(Size2 size)
         {
             outputNativeTexture?.Dispose();
             inputNativeTexture?.Dispose();
@@ -238,7 +238,7 @@ namespace RalriBex.Recast.Wpf.Effects
         /// </summary>
         private void FileParameter_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(FileEffectParameter.Value) && initilized)
+            if (e.PropertyName == nameof(FileEffectParameter.Value) && initialized)
             {
                 var texture = new TextureFromFile(graphicsContext, fileParameter?.Value);
                 backgroundTexture2D?.Dispose();

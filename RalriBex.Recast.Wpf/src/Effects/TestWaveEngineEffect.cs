@@ -19,7 +19,7 @@ namespace RalriBex.Recast.Wpf.Effects;
 /// </summary>
 public class TestWaveEngineEffect : IVideoEffect
 {
-    private bool initilized;
+    private bool initialized;
     private DX11GraphicsContext graphicsContext;
     private ResourceSet computeResourceSet;
     private ComputePipelineState computePipeline;
@@ -40,15 +40,15 @@ public class TestWaveEngineEffect : IVideoEffect
     {
         // The device, shader and file textures are created once. Later format changes only rebuild
         // the textures that depend on size.
-        if (!this.initilized)
+        if (!this.initialized)
         {
-            this.Initilize();
-            this.initilized = true;
+            this.Initialize();
+            this.initialized = true;
         }
-        this.UpdateReourceSet(new Size2(format.Width, format.Height));
+        this.UpdateResourceSet(new Size2(format.Width, format.Height));
     }
 
-    private void Initilize()
+    private void Initialize()
     {
         this.graphicsContext = new DX11GraphicsContext();
         this.graphicsContext.CreateDevice();
@@ -71,7 +71,7 @@ public class TestWaveEngineEffect : IVideoEffect
         this.maskTexture2D = new TextureFromFile(this.graphicsContext, @"Effects\Resources\TestMask.jpg");
     }
 
-    private void UpdateReourceSet(Size2 size)
+    private void UpdateResourceSet(Size2 size)
     {
         // Textures
         this.outputNativeTexture?.Dispose();
@@ -134,7 +134,7 @@ public class TestWaveEngineEffect : IVideoEffect
 
         // Element order must match the set below and the shader registers: t0 input, t1
         // background, t2 mask, u0 output, s0 sampler.
-        ResourceLayoutDescription resouceLayoutDescription = new ResourceLayoutDescription(
+        ResourceLayoutDescription resourceLayoutDescription = new ResourceLayoutDescription(
                 new LayoutElementDescription(0u, ResourceType.Texture, ShaderStages.Compute),
                 new LayoutElementDescription(1u, ResourceType.Texture, ShaderStages.Compute),
                 new LayoutElementDescription(2u, ResourceType.Texture, ShaderStages.Compute),
@@ -142,7 +142,7 @@ public class TestWaveEngineEffect : IVideoEffect
                 new LayoutElementDescription(0, ResourceType.Sampler, ShaderStages.Compute)
             );
 
-        ResourceLayout computeResourceLayout = this.graphicsContext.Factory.CreateResourceLayout(ref resouceLayoutDescription);
+        ResourceLayout computeResourceLayout = this.graphicsContext.Factory.CreateResourceLayout(ref resourceLayoutDescription);
 
         var computeResourceSetDescription = new ResourceSetDescription(
             computeResourceLayout,
@@ -217,8 +217,8 @@ public class TestWaveEngineEffect : IVideoEffect
 
     private void FileParameter_PropertyChanged (object sender, PropertyChangedEventArgs e)
     {
-        // Before the first SetFormat there is no device yet; Initilize then loads the chosen file.
-        if (e.PropertyName == nameof(FileEffectParameter.Value) && this.initilized)
+        // Before the first SetFormat there is no device yet; Initialize then loads the chosen file.
+        if (e.PropertyName == nameof(FileEffectParameter.Value) && this.initialized)
         {
             // The new texture is built before the old one is disposed. The pipeline is then
             // rebuilt because the resource set still references the old texture.

@@ -112,14 +112,14 @@ public class TextureFromFile : IDisposable
                         // a pitch of 2560 × 480 rows gives 1,228,800 bytes.
                         uint slicePitch = (uint)rowPitch * (uint)bitmap.Size.Height;
 
-                        var datBoxes = new[]
+                        var dataBoxes = new[]
                         {
                             new WE.DataBox(dataStream.Data.DataPointer, rowPitch, slicePitch),
                         };
 
                         // The texture is created inside the lock, because DataPointer is only
                         // valid while the lock is held.
-                        this.Texture2D = this.graphicsContext.Factory.CreateTexture(datBoxes, ref desc);
+                        this.Texture2D = this.graphicsContext.Factory.CreateTexture(dataBoxes, ref desc);
                     }
                 }
             }

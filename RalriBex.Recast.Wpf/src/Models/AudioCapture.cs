@@ -51,14 +51,14 @@ namespace RalriBex.Recast.Wpf.Models
             this.enumerator = new NAudio.CoreAudioApi.MMDeviceEnumerator();
             this.DeviceId = deviceId;
 
-            UpdateCurrentCupture();
+            UpdateCurrentCapture();
         }
 
         /// <summary>
         /// async void runs its first part inside the constructor; the format is known only once
         /// FormatChanged fires.
         /// </summary>
-        private async void UpdateCurrentCupture()
+        private async void UpdateCurrentCapture()
         {
             await this.updateCaptureSemaphore.WaitAsync();
 
@@ -180,7 +180,7 @@ namespace RalriBex.Recast.Wpf.Models
             // After an unexpected stop, the device is reopened without firing Stopped to
             // listeners.
             this.Stop(false, false);
-            UpdateCurrentCupture();
+            UpdateCurrentCapture();
         }
 
         private async void Stop(bool disposeWasapiCapture, bool fireStopEvent)

@@ -38,10 +38,10 @@ namespace RalriBex.Recast.Wpf.Models
             updateCaptureSemaphore = new SemaphoreSlim(1);
             DeviceId = deviceId;
             this.frameSource = frameSource;
-            UpdateCurrentCupture();
+            UpdateCurrentCapture();
         }
 
-        public async void UpdateCurrentCupture()
+        public async void UpdateCurrentCapture()
         {
             // Stop runs under the semaphore with the setup, so an overlapping call waits until
             // this one has finished before it stops the capture.

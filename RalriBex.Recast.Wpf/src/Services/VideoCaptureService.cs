@@ -69,9 +69,9 @@ namespace RalriBex.Recast.Wpf.Services
         /// </summary>
         private void Capture_Stopped(object sender, EventArgs e)
         {
-            var sendedCapture = (VideoCapture)sender;
-            sendedCapture.Stopped -= Capture_Stopped;
-            if (this.videoCaptures.TryRemove(sendedCapture.DeviceId, out var removedCapture))
+            var stoppedCapture = (VideoCapture)sender;
+            stoppedCapture.Stopped -= Capture_Stopped;
+            if (this.videoCaptures.TryRemove(stoppedCapture.DeviceId, out var removedCapture))
             {
                 removedCapture.Dispose();
             }

@@ -37,7 +37,7 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
         ISampleProvider publisherPipelineProviderOut;
 
         WaveBuffer modelInputBuffer;
-        WaveBuffer modelOuputBuffer;
+        WaveBuffer modelOutputBuffer;
         WaveBuffer upsampledBlockBuffer;
         byte[]     outputBuffer;
         
@@ -77,9 +77,9 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
             {
                 this.subscriberPipelineProviderOut.Read(modelInputBuffer.FloatBuffer.AsSpan(0, block_len));
 
-                this.denoiser.Process(modelInputBuffer, modelOuputBuffer);
+                this.denoiser.Process(modelInputBuffer, modelOutputBuffer);
 
-                this.publisherPipelineProviderIn.AddSamples((byte[])modelOuputBuffer, 0, block_bytes_len);
+                this.publisherPipelineProviderIn.AddSamples((byte[])modelOutputBuffer, 0, block_bytes_len);
 
                 var outputOffset = output_block_len * offset;
                 // The offset is in floats, one source-format block per model block.
@@ -114,7 +114,7 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
 
             this.modelInputBuffer = new WaveBuffer(block_bytes_len);
 
-            this.modelOuputBuffer = new WaveBuffer(block_bytes_len);
+            this.modelOutputBuffer = new WaveBuffer(block_bytes_len);
 
             // Overflowing input is dropped instead of throwing, and reads that find too little
             // data are padded with silence.

@@ -20,7 +20,7 @@ namespace RalriBex.Recast.Wpf.Effects.Image
         protected DX11Texture inputTexture2D;
         protected WaveEngine.Common.Graphics.Texture outputTexture2D;
 
-        private bool initilized;
+        private bool initialized;
         private ShaderDescription shaderDescription;
         private CommandQueue commandQueue;
         private Shader shader;
@@ -35,10 +35,10 @@ namespace RalriBex.Recast.Wpf.Effects.Image
 
         public void SetFormat(VideoFormat format)
         {
-            if (!this.initilized)
+            if (!this.initialized)
             {
-                this.Initilize();
-                this.initilized = true;
+                this.Initialize();
+                this.initialized = true;
             }
 
             this.inputTexture2D?.Dispose();
@@ -56,7 +56,7 @@ namespace RalriBex.Recast.Wpf.Effects.Image
         }
 
         /// <summary>Creates the device, compiles the shader and creates the command queue.</summary>
-        protected virtual void Initilize()
+        protected virtual void Initialize()
         {
             this.graphicsContext = new DX11GraphicsContext();
             this.graphicsContext.CreateDevice();
@@ -178,7 +178,7 @@ namespace RalriBex.Recast.Wpf.Effects.Image
             this.outputNativeTexture = null;
             this.commandQueue = null;
             this.graphicsContext = null;
-            this.initilized = false;
+            this.initialized = false;
         }
 
         private Texture2D CreateNativeTexture(VideoFormat format, ResourceOptionFlags options)

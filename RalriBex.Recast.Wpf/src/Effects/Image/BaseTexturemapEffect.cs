@@ -11,9 +11,9 @@ namespace RalriBex.Recast.Wpf.Effects.Image
 
         protected abstract string TextureMapPath { get; }
 
-        protected override void Initilize()
+        protected override void Initialize()
         {
-            base.Initilize();
+            base.Initialize();
             this.textureMap = new TextureFromFile(this.graphicsContext, this.TextureMapPath);
         }
 

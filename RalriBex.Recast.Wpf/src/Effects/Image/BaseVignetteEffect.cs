@@ -10,12 +10,12 @@ namespace RalriBex.Recast.Wpf.Effects.Image
     {
         private TextureFromFile vignetteMap;
 
-        protected abstract string VigetteMapPath { get; }
+        protected abstract string VignetteMapPath { get; }
 
-        protected override void Initilize()
+        protected override void Initialize()
         {
-            base.Initilize();
-            this.vignetteMap = new TextureFromFile(this.graphicsContext, this.VigetteMapPath);
+            base.Initialize();
+            this.vignetteMap = new TextureFromFile(this.graphicsContext, this.VignetteMapPath);
         }
 
         protected override ResourceSetDescription CreateResourceSetDescription()

@@ -20,9 +20,9 @@ namespace RalriBex.Recast.Wpf.Effects.Image
         private ComputeData computeData;
         private DoubleEffectParameter smoothness;
 
-        protected override void Initilize()
+        protected override void Initialize()
         {
-            base.Initilize();
+            base.Initialize();
             this.computeData.smoothness = (float)(this.smoothness?.Value ?? 0.5);
             var constantBufferDescription = new BufferDescription((uint)Unsafe.SizeOf<ComputeData>(), BufferFlags.ConstantBuffer, ResourceUsage.Default);
             this.constantBuffer = this.graphicsContext.Factory.CreateBuffer(ref this.computeData, ref constantBufferDescription);

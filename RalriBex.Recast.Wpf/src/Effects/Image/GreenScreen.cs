@@ -25,9 +25,9 @@ namespace RalriBex.Recast.Wpf.Effects.Image
         /// Loads the background from the chosen file. If no file has been chosen yet, the path
         /// passed on is null.
         /// </summary>
-        protected override void Initilize()
+        protected override void Initialize()
         {
-            base.Initilize();
+            base.Initialize();
             background = new TextureFromFile(graphicsContext, fileParameter?.Value);
 
             // The shader starts at the intensity parameter's value; 5.0, its Default, when no
@@ -96,15 +96,15 @@ namespace RalriBex.Recast.Wpf.Effects.Image
         /// <summary>
         /// The new texture is built before the old one is disposed. The pipeline is then rebuilt
         /// because the resource set still points at the old texture. Before the first SetFormat
-        /// there is no device yet; Initilize then loads the chosen file.
+        /// there is no device yet; Initialize then loads the chosen file.
         /// </summary>
         private void FileParameter_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == nameof(DoubleEffectParameter.Value) && this.graphicsContext != null)
             {
-                var newBackgroud = new TextureFromFile(this.graphicsContext, fileParameter?.Value);
+                var newBackground = new TextureFromFile(this.graphicsContext, fileParameter?.Value);
                 this.background?.Dispose();
-                this.background = newBackgroud;
+                this.background = newBackground;
                 this.UpdateComputePipeline();
             }
         }

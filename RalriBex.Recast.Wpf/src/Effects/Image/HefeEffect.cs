@@ -24,9 +24,9 @@ namespace RalriBex.Recast.Wpf.Effects.Image
         /// The five lookup textures load from fixed resource paths once, when the effect
         /// initializes.
         /// </summary>
-        protected override void Initilize()
+        protected override void Initialize()
         {
-            base.Initilize();
+            base.Initialize();
 
             this.edgeBurn = new TextureFromFile(graphicsContext, @"Effects\Resources\edgeBurn.png");
             this.hefeMap = new TextureFromFile(graphicsContext, @"Effects\Resources\hefeMap.png");

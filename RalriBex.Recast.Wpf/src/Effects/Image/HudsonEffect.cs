@@ -20,9 +20,9 @@ namespace RalriBex.Recast.Wpf.Effects.Image
         private TextureFromFile overlay;
         private TextureFromFile blowout;
 
-        protected override void Initilize()
+        protected override void Initialize()
         {
-            base.Initilize();
+            base.Initialize();
 
             // The lookup textures are read from the virtual paths, so any override takes effect
             // here.

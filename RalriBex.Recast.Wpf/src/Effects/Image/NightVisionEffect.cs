@@ -16,9 +16,9 @@ namespace RalriBex.Recast.Wpf.Effects.Image
         private FilterData data;
         private WaveEngine.Common.Graphics.Buffer constantBuffer;
 
-        protected override void Initilize()
+        protected override void Initialize()
         {
-            base.Initilize();
+            base.Initialize();
 
             // Time starts at zero when the effect initializes.
             this.data = new FilterData()

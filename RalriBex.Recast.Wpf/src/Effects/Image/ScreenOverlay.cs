@@ -43,9 +43,9 @@ namespace RalriBex.Recast.Wpf.Effects.Image
         /// <summary>
         /// The overlay texture is built from the chosen file, or from null if none has been chosen.
         /// </summary>
-        protected override void Initilize()
+        protected override void Initialize()
         {
-            base.Initilize();
+            base.Initialize();
             this.overlayTexture2D = new TextureFromFile(graphicsContext, fileParameter?.Value);
 
             // Only the x parameter is checked, but SetParameters assigns x and y together, so y is
@@ -137,7 +137,7 @@ namespace RalriBex.Recast.Wpf.Effects.Image
         /// </summary>
         private void FileParameter_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // Before the first SetFormat there is no device yet; Initilize then loads the chosen file.
+            // Before the first SetFormat there is no device yet; Initialize then loads the chosen file.
             if (e.PropertyName == nameof(FileEffectParameter.Value) && this.graphicsContext != null)
             {
                 var newOverlay = new TextureFromFile(this.graphicsContext, fileParameter.Value);

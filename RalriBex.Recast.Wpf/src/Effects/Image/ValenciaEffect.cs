@@ -7,6 +7,6 @@ namespace RalriBex.Recast.Wpf.Effects.Image
     {
         protected override string ShaderPath { get; } = "Effects\\Shaders\\Valencia.fx";
         protected override string TextureMapPath { get; } = @"Effects\Resources\valenciaMap.png";
-        protected override string VigetteMapPath { get; } = @"Effects\Resources\valenciaGradientMap.png";
+        protected override string VignetteMapPath { get; } = @"Effects\Resources\valenciaGradientMap.png";
     }
 }

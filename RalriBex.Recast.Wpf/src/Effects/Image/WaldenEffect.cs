@@ -7,6 +7,6 @@ namespace RalriBex.Recast.Wpf.Effects.Image
     {
         protected override string ShaderPath { get; } = "Effects\\Shaders\\Walden.fx";
         protected override string TextureMapPath { get; } = @"Effects\Resources\waldenMap.png";
-        protected override string VigetteMapPath { get; } = @"Effects\Resources\vignetteMap.png";
+        protected override string VignetteMapPath { get; } = @"Effects\Resources\vignetteMap.png";
     }
 }
