@@ -89,10 +89,10 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
         public override void SetParameters(IEnumerable<IEffectParameter> parameters)
         {
             this.delay = (IntEffectParameter)parameters.ElementAt(0);
-            this.delay.PropertyChanged += Slicer_PropertyChanged;
+            this.delay.PropertyChanged += Parameter_PropertyChanged;
         }
 
-        private void Slicer_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+        private void Parameter_PropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
             UpdateParameters();
         }
@@ -101,7 +101,7 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
         {
             if (this.delay != null)
             {
-                this.delay.PropertyChanged -= Slicer_PropertyChanged;
+                this.delay.PropertyChanged -= Parameter_PropertyChanged;
             }
 
             this.buffer = null;

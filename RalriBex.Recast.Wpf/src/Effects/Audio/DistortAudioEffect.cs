@@ -94,13 +94,13 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
         public override void SetParameters(IEnumerable<IEffectParameter> parameters)
         {
             this.gain = (IntEffectParameter)parameters.ElementAt(0);
-            this.gain.PropertyChanged += Slicer_PropertyChanged;
+            this.gain.PropertyChanged += Parameter_PropertyChanged;
             
             this.hardness = (IntEffectParameter)parameters.ElementAt(1);
-            this.hardness.PropertyChanged += Slicer_PropertyChanged;
+            this.hardness.PropertyChanged += Parameter_PropertyChanged;
         }
 
-        private void Slicer_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+        private void Parameter_PropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
             UpdateParameters();
         }
@@ -109,12 +109,12 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
         {
             if (this.gain != null)
             {
-                this.gain.PropertyChanged -= Slicer_PropertyChanged;
+                this.gain.PropertyChanged -= Parameter_PropertyChanged;
             }
 
             if (this.hardness != null)
             {
-                this.hardness.PropertyChanged -= Slicer_PropertyChanged;
+                this.hardness.PropertyChanged -= Parameter_PropertyChanged;
             }
         }
     }

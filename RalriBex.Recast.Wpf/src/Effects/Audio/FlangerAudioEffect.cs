@@ -64,12 +64,12 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
             this.lfoFrequency = (DoubleEffectParameter)parameters.ElementAt(0);
             this.width = (DoubleEffectParameter)parameters.ElementAt(1);
             this.depth = (DoubleEffectParameter)parameters.ElementAt(2);
-            this.lfoFrequency.PropertyChanged += this.Slicer_PropertyChanged;
-            this.width.PropertyChanged += this.Slicer_PropertyChanged;
-            this.depth.PropertyChanged += this.Slicer_PropertyChanged;
+            this.lfoFrequency.PropertyChanged += this.Parameter_PropertyChanged;
+            this.width.PropertyChanged += this.Parameter_PropertyChanged;
+            this.depth.PropertyChanged += this.Parameter_PropertyChanged;
         }
 
-        private void Slicer_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void Parameter_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             this.UpdateParameters();
         }
@@ -78,9 +78,9 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
         {
             if (this.lfoFrequency != null)
             {
-                this.lfoFrequency.PropertyChanged -= this.Slicer_PropertyChanged;
-                this.width.PropertyChanged -= this.Slicer_PropertyChanged;
-                this.depth.PropertyChanged -= this.Slicer_PropertyChanged;
+                this.lfoFrequency.PropertyChanged -= this.Parameter_PropertyChanged;
+                this.width.PropertyChanged -= this.Parameter_PropertyChanged;
+                this.depth.PropertyChanged -= this.Parameter_PropertyChanged;
             }
         }
     }

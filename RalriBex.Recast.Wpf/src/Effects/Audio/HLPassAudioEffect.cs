@@ -95,14 +95,14 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
         public override void SetParameters(IEnumerable<IEffectParameter> parameters)
         {
             this.highFreqParam = (DoubleEffectParameter)parameters.ElementAt(0);
-            this.highFreqParam.PropertyChanged += Slicer_PropertyChanged;
+            this.highFreqParam.PropertyChanged += Parameter_PropertyChanged;
 
             this.lowFreqParam = (DoubleEffectParameter)parameters.ElementAt(1);
-            this.lowFreqParam.PropertyChanged += Slicer_PropertyChanged;
+            this.lowFreqParam.PropertyChanged += Parameter_PropertyChanged;
         }
 
 
-        private void Slicer_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+        private void Parameter_PropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
             UpdateParameters();
         }
@@ -111,12 +111,12 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
         {
             if (this.highFreqParam != null)
             {
-                this.highFreqParam.PropertyChanged -= Slicer_PropertyChanged;
+                this.highFreqParam.PropertyChanged -= Parameter_PropertyChanged;
             }
 
             if (this.lowFreqParam != null)
             {
-                this.lowFreqParam.PropertyChanged -= Slicer_PropertyChanged;
+                this.lowFreqParam.PropertyChanged -= Parameter_PropertyChanged;
             }
         }
     }

@@ -48,10 +48,10 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
         public override void SetParameters(IEnumerable<IEffectParameter> parameters)
         {
             this.shift = (DoubleEffectParameter)parameters.ElementAt(0);
-            this.shift.PropertyChanged += this.Slicer_PropertyChanged;
+            this.shift.PropertyChanged += this.Parameter_PropertyChanged;
         }
 
-        private void Slicer_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void Parameter_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             this.UpdateParameters();
         }
@@ -60,7 +60,7 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
         {
             if (this.shift != null)
             {
-                this.shift.PropertyChanged -= this.Slicer_PropertyChanged;
+                this.shift.PropertyChanged -= this.Parameter_PropertyChanged;
             }
         }
     }

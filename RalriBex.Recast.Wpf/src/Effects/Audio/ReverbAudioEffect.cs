@@ -166,12 +166,12 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
         public override void SetParameters(IEnumerable<IEffectParameter> parameters)
         {
             this.room = (IntEffectParameter)parameters.ElementAt(0);
-            this.room.PropertyChanged += this.Slicer_PropertyChanged;
+            this.room.PropertyChanged += this.Parameter_PropertyChanged;
             this.damping = (IntEffectParameter)parameters.ElementAt(1);
-            this.damping.PropertyChanged += this.Slicer_PropertyChanged;
+            this.damping.PropertyChanged += this.Parameter_PropertyChanged;
         }
 
-        private void Slicer_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void Parameter_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             this.UpdateParameters();
         }
@@ -180,12 +180,12 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
         {
             if (this.room != null)
             {
-                this.room.PropertyChanged -= this.Slicer_PropertyChanged;
+                this.room.PropertyChanged -= this.Parameter_PropertyChanged;
             }
 
             if (this.damping != null)
             {
-                this.damping.PropertyChanged -= this.Slicer_PropertyChanged;
+                this.damping.PropertyChanged -= this.Parameter_PropertyChanged;
             }
         }
     }

@@ -63,11 +63,11 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
             this.frequency = (IntEffectParameter)parameters.ElementAt(0);
             this.amplitude = (DoubleEffectParameter)parameters.ElementAt(1);
 
-            this.frequency.PropertyChanged += this.Slicer_PropertyChanged;
-            this.amplitude.PropertyChanged += this.Slicer_PropertyChanged;
+            this.frequency.PropertyChanged += this.Parameter_PropertyChanged;
+            this.amplitude.PropertyChanged += this.Parameter_PropertyChanged;
         }
 
-        private void Slicer_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void Parameter_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             this.UpdateParameters();
         }
@@ -76,12 +76,12 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
         {
             if (this.frequency != null)
             {
-                this.frequency.PropertyChanged -= this.Slicer_PropertyChanged;
+                this.frequency.PropertyChanged -= this.Parameter_PropertyChanged;
             }
 
             if (this.amplitude != null)
             {
-                this.amplitude.PropertyChanged -= this.Slicer_PropertyChanged;
+                this.amplitude.PropertyChanged -= this.Parameter_PropertyChanged;
             }
         }
     }

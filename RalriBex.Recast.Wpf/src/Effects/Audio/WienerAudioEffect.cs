@@ -54,12 +54,12 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
         public override void SetParameters(IEnumerable<IEffectParameter> parameters)
         {
             this.size = (IntEffectParameter)parameters.ElementAt(0);
-            this.size.PropertyChanged += this.Slicer_PropertyChanged;
+            this.size.PropertyChanged += this.Parameter_PropertyChanged;
             this.noise = (DoubleEffectParameter)parameters.ElementAt(1);
-            this.noise.PropertyChanged += this.Slicer_PropertyChanged;
+            this.noise.PropertyChanged += this.Parameter_PropertyChanged;
         }
 
-        private void Slicer_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void Parameter_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             this.UpdateParameters();
         }
@@ -68,12 +68,12 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
         {
             if (this.size != null)
             {
-                this.size.PropertyChanged -= this.Slicer_PropertyChanged;
+                this.size.PropertyChanged -= this.Parameter_PropertyChanged;
             }
 
             if (this.noise != null)
             {
-                this.noise.PropertyChanged -= this.Slicer_PropertyChanged;
+                this.noise.PropertyChanged -= this.Parameter_PropertyChanged;
             }
         }
     }
