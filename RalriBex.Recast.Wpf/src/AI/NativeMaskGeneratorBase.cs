@@ -49,9 +49,9 @@ namespace RalriBex.Recast.Wpf.AI
             input.Device.ImmediateContext.CopyResource(input, this.stagingTexture);
             input.Device.ImmediateContext.Flush();
 
-            var context = this.stagingTexture.Device;
+            var device = this.stagingTexture.Device;
             DataStream dataStream;
-            var dataBox = context.ImmediateContext.MapSubresource(this.stagingTexture, 0, 0, MapMode.Read, MapFlags.None, out dataStream);
+            var dataBox = device.ImmediateContext.MapSubresource(this.stagingTexture, 0, 0, MapMode.Read, MapFlags.None, out dataStream);
             // This pointer is only valid until the unmap in the finally block, so the model must
             // finish with it inside the try.
             var dataBoxPointer = (byte*)dataBox.DataPointer.ToPointer();
@@ -70,7 +70,7 @@ namespace RalriBex.Recast.Wpf.AI
             }
             finally
             {
-                context.ImmediateContext.UnmapSubresource(this.stagingTexture, 0);
+                device.ImmediateContext.UnmapSubresource(this.stagingTexture, 0);
             }
 
             this.maskTexture2D.SwapWritePointers();

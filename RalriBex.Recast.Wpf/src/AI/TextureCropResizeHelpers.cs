@@ -41,13 +41,13 @@ namespace RalriBex.Recast.Wpf.AI
             };
             var shaderSrc = File.ReadAllText("AI/Video/Shaders/CropResizeCS.fx");
             var entryPoint = "CS";
-            var cr1bc = graphicsContext.ShaderCompile(shaderSrc, entryPoint, ShaderStages.Compute, compilerParameters);
+            var compilationResult = graphicsContext.ShaderCompile(shaderSrc, entryPoint, ShaderStages.Compute, compilerParameters);
             // Compilation errors are raised as exceptions here rather than surfacing later when
             // the shader is created.
-            if (cr1bc.HasErrors)
-                throw new Exception(cr1bc.Message);
-            ShaderDescription cr1shaderDescription = new ShaderDescription(ShaderStages.Compute, entryPoint, cr1bc.ByteCode);
-            Shader cr1shader = graphicsContext.Factory.CreateShader(ref cr1shaderDescription);
+            if (compilationResult.HasErrors)
+                throw new Exception(compilationResult.Message);
+            ShaderDescription shaderDescription = new ShaderDescription(ShaderStages.Compute, entryPoint, compilationResult.ByteCode);
+            Shader shader = graphicsContext.Factory.CreateShader(ref shaderDescription);
 
             this.inputTexture = inputTexture;
 
@@ -86,7 +86,7 @@ namespace RalriBex.Recast.Wpf.AI
 
             ComputePipelineDescription computePipelineDescription = new ComputePipelineDescription()
             {
-                shaderDescription = new ComputeShaderStateDescription() { ComputeShader = cr1shader },
+                shaderDescription = new ComputeShaderStateDescription() { ComputeShader = shader },
                 ResourceLayouts = new ResourceLayout[]
                 {
                     this.computeResourceLayout

@@ -74,7 +74,7 @@ namespace RalriBex.Recast.Wpf.AI
 
         CommandQueue computeCommandQueue;
 
-        (uint, uint) threadGroupCount;
+        (uint, uint) dispatchSize;
 
         /// <summary>
         /// All textures take the mask's width and height, and the parameter buffer is written once
@@ -140,9 +140,8 @@ namespace RalriBex.Recast.Wpf.AI
                 Profile = GraphicsProfile.Level_11_0
             };
 
-            (uint, uint) inputSize = (maskTexture.Description.Width, maskTexture.Description.Height);
             // The full pixel size is passed to each dispatch together with the 8x8 group size.
-            threadGroupCount = inputSize;
+            dispatchSize = (maskTexture.Description.Width, maskTexture.Description.Height);
 
             var shader = CompileShader("AI/Video/Shaders/DilateCS.fx");
             // Dilate reads the mask at t0 and writes dilateOutputTexture at u0; resource sets must
@@ -298,19 +297,19 @@ namespace RalriBex.Recast.Wpf.AI
             computeCommandBuffer.SetComputePipelineState(this.dilateCSPipelineState);
             computeCommandBuffer.SetResourceSet(this.dilateResourceSet);
 
-            computeCommandBuffer.Dispatch2D(this.threadGroupCount.Item1, this.threadGroupCount.Item2, SHADER_GRID_SIZE / 4, SHADER_GRID_SIZE / 4);
+            computeCommandBuffer.Dispatch2D(this.dispatchSize.Item1, this.dispatchSize.Item2, SHADER_GRID_SIZE / 4, SHADER_GRID_SIZE / 4);
 
             //Erode
             computeCommandBuffer.SetComputePipelineState(this.erodeCSPipelineState);
             computeCommandBuffer.SetResourceSet(this.erodeResourceSet);
 
-            computeCommandBuffer.Dispatch2D(this.threadGroupCount.Item1, this.threadGroupCount.Item2, SHADER_GRID_SIZE / 4, SHADER_GRID_SIZE / 4);
+            computeCommandBuffer.Dispatch2D(this.dispatchSize.Item1, this.dispatchSize.Item2, SHADER_GRID_SIZE / 4, SHADER_GRID_SIZE / 4);
 
             //Steady
             computeCommandBuffer.SetComputePipelineState(this.steadyCSPipelineState);
             computeCommandBuffer.SetResourceSet(this.steadyResourceSet);
 
-            computeCommandBuffer.Dispatch2D(this.threadGroupCount.Item1, this.threadGroupCount.Item2, SHADER_GRID_SIZE / 4, SHADER_GRID_SIZE / 4);
+            computeCommandBuffer.Dispatch2D(this.dispatchSize.Item1, this.dispatchSize.Item2, SHADER_GRID_SIZE / 4, SHADER_GRID_SIZE / 4);
 
             // Copies the smoothed mask back into the input texture, so callers keep using the same
             // mask texture.

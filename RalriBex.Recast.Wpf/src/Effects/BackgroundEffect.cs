@@ -24,7 +24,7 @@ namespace RalriBex.Recast.Wpf.Effects
     /// </summary>
     public class BackgroundEffect : IVideoEffect
     {
-        private (uint, uint) threadGroupCount;
+        private (uint, uint) dispatchSize;
         private bool initialized;
         private DX11GraphicsContext graphicsContext;
         private ResourceSet computeResourceSet;
@@ -149,8 +149,8 @@ namespace RalriBex.Recast.Wpf.Effects
             var inputBackgroundTextureIndex       = new LayoutElementDescription(1, ResourceType.Texture, ShaderStages.Compute);
             var maskTextureIndex                  = new LayoutElementDescription(2, ResourceType.Texture, ShaderStages.Compute);
             var outputTextureIndex                = new LayoutElementDescription(0, ResourceType.TextureReadWrite, ShaderStages.Compute);
-            var sampler                           = new LayoutElementDescription(0, ResourceType.Sampler, ShaderStages.Compute);
-            var computeResourceLayoutDescription  = new ResourceLayoutDescription(inputTextureIndex, inputBackgroundTextureIndex, maskTextureIndex, outputTextureIndex, sampler);
+            var samplerIndex                      = new LayoutElementDescription(0, ResourceType.Sampler, ShaderStages.Compute);
+            var computeResourceLayoutDescription  = new ResourceLayoutDescription(inputTextureIndex, inputBackgroundTextureIndex, maskTextureIndex, outputTextureIndex, samplerIndex);
             var computeResourceLayout             = this.graphicsContext.Factory.CreateResourceLayout(ref computeResourceLayoutDescription);
 
             var computeResourceSetDescription     = new ResourceSetDescription(
@@ -165,7 +165,7 @@ namespace RalriBex.Recast.Wpf.Effects
             this.computeResourceSet = this.graphicsContext.Factory.CreateResourceSet(ref computeResourceSetDescription);
             // The dispatch is sized in pixels, not groups. Dispatch2D is given 8x8 as the group
             // size. For example, 1280x720 gives 160x90 groups.
-            this.threadGroupCount = (this.inputTexture2D.Description.Width, this.inputTexture2D.Description.Height);
+            this.dispatchSize = (this.inputTexture2D.Description.Width, this.inputTexture2D.Description.Height);
 
             this.maskComputeShaderState?.Dispose();
             this.maskComputeShaderState = this.mask_generator.CreateMaskShader(this.graphicsContext);
@@ -191,9 +191,9 @@ namespace RalriBex.Recast.Wpf.Effects
         {
             using (var resource = this.inputNativeTexture.QueryInterface<Resource>())
             {
-                using (var temporalTexture = frame.Device.OpenSharedResource<Texture2D>(resource.SharedHandle))
+                using (var sharedTexture = frame.Device.OpenSharedResource<Texture2D>(resource.SharedHandle))
                 {
-                    frame.Device.ImmediateContext.CopyResource(frame, temporalTexture);
+                    frame.Device.ImmediateContext.CopyResource(frame, sharedTexture);
                     // The flush makes the copy visible to the other device, which reads the shared
                     // texture right after.
                     frame.Device.ImmediateContext.Flush();
@@ -210,7 +210,7 @@ namespace RalriBex.Recast.Wpf.Effects
             commandBuffer.Begin();
             commandBuffer.SetComputePipelineState(this.computePipeline);
             commandBuffer.SetResourceSet(this.computeResourceSet);
-            commandBuffer.Dispatch2D(threadGroupCount.Item1, threadGroupCount.Item2, 8, 8);
+            commandBuffer.Dispatch2D(dispatchSize.Item1, dispatchSize.Item2, 8, 8);
             commandBuffer.End();
             commandBuffer.Commit();
             this.commandQueue.Submit();

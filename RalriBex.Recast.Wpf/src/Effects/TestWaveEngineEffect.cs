@@ -53,7 +53,7 @@ public class TestWaveEngineEffect : IVideoEffect
         this.graphicsContext = new DX11GraphicsContext();
         this.graphicsContext.CreateDevice();
 
-        var shaderResult = File.ReadAllText(@"Effects\Shaders\TestWaveEngineEffect.fx");
+        var shaderSource = File.ReadAllText(@"Effects\Shaders\TestWaveEngineEffect.fx");
 
         var parameters = new CompilerParameters
         {
@@ -61,7 +61,7 @@ public class TestWaveEngineEffect : IVideoEffect
             Profile = GraphicsProfile.Level_11_0
         };
 
-        var compilationResult = this.graphicsContext.ShaderCompile(shaderResult, "CS", ShaderStages.Compute, parameters);
+        var compilationResult = this.graphicsContext.ShaderCompile(shaderSource, "CS", ShaderStages.Compute, parameters);
 
         this.shaderDescriptor = new ShaderDescription(ShaderStages.Compute, "CS", compilationResult.ByteCode);
         this.commandQueue = this.graphicsContext.Factory.CreateCommandQueue(CommandQueueType.Compute);

@@ -7,7 +7,7 @@ using SharpDX.DXGI;
 using SharpDX.Mathematics.Interop;
 using SharpDX.MediaFoundation;
 using SharpDX.WIC;
-using WaveBitmap = SharpDX.WIC.Bitmap;
+using WicBitmap = SharpDX.WIC.Bitmap;
 using Texture2DDescription = SharpDX.Direct3D11.Texture2DDescription;
 using WE = WaveEngine.Common.Graphics;
 
@@ -87,7 +87,7 @@ public class TextureFromFile : IDisposable
                 // Converts the first frame to 32-bit RGBA so it matches the R8G8B8A8 texture, at 4
                 // bytes per pixel.
                 converter.Initialize(decoder.GetFrame(0), SharpDX.WIC.PixelFormat.Format32bppPRGBA, BitmapDitherType.None, null, 0, BitmapPaletteType.Custom);
-                using (var bitmap = new WaveBitmap(factory, converter, BitmapCreateCacheOption.CacheOnDemand))
+                using (var bitmap = new WicBitmap(factory, converter, BitmapCreateCacheOption.CacheOnDemand))
                 {
                     var desc = new WE.TextureDescription()
                     {
@@ -132,7 +132,7 @@ public class TextureFromFile : IDisposable
         }
     }
 
-    private void LoadVideoFromFile(string value)
+    private void LoadVideoFromFile(string path)
     {
         // Paired with MediaManager.Shutdown in Dispose, which runs only when a media engine
         // exists.
@@ -162,10 +162,10 @@ public class TextureFromFile : IDisposable
         this.mediaEngineEx = this.mediaEngine.QueryInterface<MediaEngineEx>();
 
         // The file stays open for the engine's lifetime and is closed in Dispose.
-        this.fileStream = System.IO.File.OpenRead(value);
+        this.fileStream = System.IO.File.OpenRead(path);
         this.stream = new ByteStream(this.fileStream);
 
-        var uri = new Uri(value, UriKind.RelativeOrAbsolute);
+        var uri = new Uri(path, UriKind.RelativeOrAbsolute);
         // The data comes from the byte stream, and the URL only tells the engine the file name.
         this.mediaEngineEx.SetSourceFromByteStream(this.stream, uri.AbsoluteUri);
 

@@ -183,7 +183,7 @@ namespace RalriBex.Recast.Wpf.Models
             UpdateCurrentCapture();
         }
 
-        private async void Stop(bool disposeWasapiCapture, bool fireStopEvent)
+        private async void Stop(bool disposeEndpoint, bool fireStopEvent)
         {
             await this.updateCaptureSemaphore.WaitAsync();
 
@@ -199,7 +199,7 @@ namespace RalriBex.Recast.Wpf.Models
             // The original volume and mute state are restored on every stop, including restarts;
             // they are saved again when capture resumes.
             RestoreDeviceVolume();
-            if (disposeWasapiCapture)
+            if (disposeEndpoint)
             {
                 this.mmDevice?.Dispose();
                 this.mmDevice = null;

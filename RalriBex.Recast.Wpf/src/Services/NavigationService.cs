@@ -112,12 +112,12 @@ namespace RalriBex.Recast.Wpf.Services
             this.notifyIcon = new System.Windows.Forms.NotifyIcon(new System.ComponentModel.Container());
             this.notifyIcon.Icon = new System.Drawing.Icon(Application.GetResourceStream(new Uri("pack://application:,,,/app.ico")).Stream);
             this.notifyIcon.Text = "RalriBex MagicCam";
-            this.notifyIcon.Click += NotifyIcon1_Click;
-            this.notifyIcon.DoubleClick += NotifyIcon1_Click;
+            this.notifyIcon.Click += NotifyIcon_Click;
+            this.notifyIcon.DoubleClick += NotifyIcon_Click;
             this.notifyIcon.Visible = true;
         }
 
-        private void NotifyIcon1_Click(object sender, EventArgs e)
+        private void NotifyIcon_Click(object sender, EventArgs e)
         {
             try
             {

@@ -134,8 +134,8 @@ namespace RalriBex.Recast.Wpf.Services
             using var md5 = MD5.Create();
             using var stream = File.OpenRead(filename);
             var hashText = BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", string.Empty).ToLowerInvariant();
-            var wovenHash = BitConverter.ToString(hashToMatch).Replace("-", string.Empty).ToLowerInvariant();
-            return hashText == wovenHash;
+            var expectedHash = BitConverter.ToString(hashToMatch).Replace("-", string.Empty).ToLowerInvariant();
+            return hashText == expectedHash;
         }
     }
 }

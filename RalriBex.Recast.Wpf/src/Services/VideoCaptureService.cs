@@ -90,9 +90,9 @@ namespace RalriBex.Recast.Wpf.Services
             {
                 // Snapshot with ToList before removing, so entries are not removed from the
                 // dictionary while it is being enumerated.
-                foreach (var event_result in this.videoCaptures.ToList().Where((x) => this.inputDevices.FirstOrDefault(y => y.Id == x.Key) == null))
+                foreach (var pairCapture in this.videoCaptures.ToList().Where((x) => this.inputDevices.FirstOrDefault(y => y.Id == x.Key) == null))
                 {
-                    if (this.videoCaptures.TryRemove(event_result.Key, out var removedCapture))
+                    if (this.videoCaptures.TryRemove(pairCapture.Key, out var removedCapture))
                     {
                         removedCapture.Dispose();
                     }

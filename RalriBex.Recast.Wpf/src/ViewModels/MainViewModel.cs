@@ -205,12 +205,12 @@ namespace RalriBex.Recast.Wpf.ViewModels
             // The command must exist before IsUpdateAvailable changes, since its setter calls it.
             this.UpdateAppCommand = new RelayCommand(this.updaterService.Update, () => this.updaterService.IsUpdateAvailable);
 
-            this.audioCaptureService.InputDevicesChanged += this.AudioService_InputDevicesChanged;
+            this.audioCaptureService.InputDevicesChanged += this.AudioCaptureService_InputDevicesChanged;
             // Called directly once so the lists fill before the first device change event.
-            this.AudioService_InputDevicesChanged(this, EventArgs.Empty);
+            this.AudioCaptureService_InputDevicesChanged(this, EventArgs.Empty);
 
-            this.videoCaptureService.InputDevicesChanged += this.VideoService_InputDevicesChanged;
-            this.VideoService_InputDevicesChanged(this, EventArgs.Empty);
+            this.videoCaptureService.InputDevicesChanged += this.VideoCaptureService_InputDevicesChanged;
+            this.VideoCaptureService_InputDevicesChanged(this, EventArgs.Empty);
 
             // Created after the device lists, so IsTestingAudio must not be set before Initialize
             // ends.
@@ -241,7 +241,7 @@ namespace RalriBex.Recast.Wpf.ViewModels
             this.SelectedVideoEffect = this.effectsService.CurrentVideoEffects?.FirstOrDefault() ?? this.VideoEffects.FirstOrDefault();
         }
 
-        private void VideoService_InputDevicesChanged(object sender, EventArgs e)
+        private void VideoCaptureService_InputDevicesChanged(object sender, EventArgs e)
         {
             this.VideoInputDevices = this.videoCaptureService.InputDevices;
             // A default pair has a null key, which means no saved device matched.
@@ -259,7 +259,7 @@ namespace RalriBex.Recast.Wpf.ViewModels
             this.OnPropertyChanged(nameof(this.AudioLevel));
         }
 
-        private void AudioService_InputDevicesChanged(object sender, EventArgs e)
+        private void AudioCaptureService_InputDevicesChanged(object sender, EventArgs e)
         {
             this.AudioInputDevices = this.audioCaptureService.InputDevices;
             // Selecting writes back to the settings, so a missing saved device gets replaced by
@@ -285,12 +285,12 @@ namespace RalriBex.Recast.Wpf.ViewModels
             this.settingsService?.Save();
             if (this.audioCaptureService != null)
             {
-                this.audioCaptureService.InputDevicesChanged -= this.AudioService_InputDevicesChanged;
+                this.audioCaptureService.InputDevicesChanged -= this.AudioCaptureService_InputDevicesChanged;
             }
 
             if (this.videoCaptureService != null)
             {
-                this.videoCaptureService.InputDevicesChanged -= this.VideoService_InputDevicesChanged;
+                this.videoCaptureService.InputDevicesChanged -= this.VideoCaptureService_InputDevicesChanged;
             }
 
             if (this.audioRenderer != null)

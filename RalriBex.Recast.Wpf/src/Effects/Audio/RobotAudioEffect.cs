@@ -17,7 +17,7 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
 
         private float sampleRate;
         private float t;
-        private float x;
+        private float phaseStep;
 
         public override void SetFormat(AudioFormat audioFormat)
         {
@@ -28,7 +28,7 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
         private void UpdateParameters()
         {
             // Phase step per sample; 440 Hz at 48000 Hz gives about 0.0576 radians.
-            this.x = 2f * (float)Math.PI * this.frequency.Value / this.sampleRate;
+            this.phaseStep = 2f * (float)Math.PI * this.frequency.Value / this.sampleRate;
         }
 
         protected override void ProcessSample(ref float spl0, ref float spl1)
@@ -43,7 +43,7 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
             spl1 *= (float)m;
 
             // t wraps at pi, one period of sin(2t), so its float steps stay fine over long runs.
-            this.t = (this.t + this.x) % (float)Math.PI;
+            this.t = (this.t + this.phaseStep) % (float)Math.PI;
         }
 
         public static IEnumerable<IEffectParameter> Parameters()
