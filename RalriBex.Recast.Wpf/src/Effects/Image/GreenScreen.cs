@@ -100,7 +100,7 @@ namespace RalriBex.Recast.Wpf.Effects.Image
         /// </summary>
         private void FileParameter_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(DoubleEffectParameter.Value) && this.graphicsContext != null)
+            if (e.PropertyName == nameof(FileEffectParameter.Value) && this.graphicsContext != null)
             {
                 var newBackground = new TextureFromFile(this.graphicsContext, fileParameter?.Value);
                 this.background?.Dispose();
