@@ -110,7 +110,7 @@ public class TextureFromFile : IDisposable
                         uint rowPitch = (uint)dataStream.Data.Pitch;
                         // Uses the pitch WIC reports, which may include row padding. For example,
                         // a pitch of 2560 × 480 rows gives 1,228,800 bytes.
-                        uint slicePitch = (uint)rowPitch * (uint)bitmap.Size.Height;
+                        uint slicePitch = rowPitch * (uint)bitmap.Size.Height;
 
                         var dataBoxes = new[]
                         {
@@ -318,10 +318,7 @@ internal class TextureFromRaw : IDisposable
     /// </summary>
     public void SwapWritePointers ()
     {
-        var temp = this.nextData;
-        var temp2 = this.currentData;
-        this.currentData = temp;
-        this.nextData = temp2;
+        (this.currentData, this.nextData) = (this.nextData, this.currentData);
     }
 
     public void Update ()

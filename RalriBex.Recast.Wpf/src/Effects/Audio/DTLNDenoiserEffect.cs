@@ -79,7 +79,7 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
 
                 this.denoiser.Process(modelInputBuffer, modelOutputBuffer);
 
-                this.publisherPipelineProviderIn.AddSamples((byte[])modelOutputBuffer, 0, block_bytes_len);
+                this.publisherPipelineProviderIn.AddSamples(modelOutputBuffer, 0, block_bytes_len);
 
                 var outputOffset = output_block_len * offset;
                 // The offset is in floats, one source-format block per model block.

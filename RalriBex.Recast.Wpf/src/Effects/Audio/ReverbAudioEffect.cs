@@ -122,10 +122,10 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
             this.buffer[this.comb2 + this.comb2Pos] = inp * 0.7f + this.buffer[this.comb2 + this.comb2Pos] * this.damp;
             this.buffer[this.comb3 + this.comb3Pos] = inp * 0.5f + this.buffer[this.comb3 + this.comb3Pos] * this.damp;
             this.buffer[this.comb4 + this.comb4Pos] = inp * 0.2f + this.buffer[this.comb4 + this.comb4Pos] * this.damp;
-            this.comb1Pos = Convert.ToInt32(++this.comb1Pos % this.comb1Length);
-            this.comb2Pos = Convert.ToInt32(++this.comb2Pos % this.comb2Length);
-            this.comb3Pos = Convert.ToInt32(++this.comb3Pos % this.comb3Length);
-            this.comb4Pos = Convert.ToInt32(++this.comb4Pos % this.comb4Length);
+            this.comb1Pos = ++this.comb1Pos % this.comb1Length;
+            this.comb2Pos = ++this.comb2Pos % this.comb2Length;
+            this.comb3Pos = ++this.comb3Pos % this.comb3Length;
+            this.comb4Pos = ++this.comb4Pos % this.comb4Length;
             // Reads after advancing, so this takes the oldest sample of each line, the full delay
             // behind the write.
             inp = this.buffer[this.comb1 + this.comb1Pos]
@@ -136,19 +136,19 @@ namespace RalriBex.Recast.Wpf.Effects.Audio
             // so the two sides decorrelate.
             this.buffer[this.allpassL1 + this.allpassL1Pos] = inp + this.buffer[this.allpassL1 + this.allpassL1Pos] * this.ring;
             var outL1 = inp - this.buffer[this.allpassL1 + this.allpassL1Pos] * this.ring;
-            this.allpassL1Pos = Convert.ToInt32(++this.allpassL1Pos % this.allpassL1Length);
+            this.allpassL1Pos = ++this.allpassL1Pos % this.allpassL1Length;
             this.buffer[this.allpassL2 + this.allpassL2Pos] = outL1 + this.buffer[this.allpassL2 + this.allpassL2Pos] * this.ring;
             var outL2 = outL1 - this.buffer[this.allpassL2 + this.allpassL2Pos] * this.ring;
             spl0 = spl0 + outL2 * this.wet;
-            this.allpassL2Pos = Convert.ToInt32(++this.allpassL2Pos % this.allpassL2Length);
+            this.allpassL2Pos = ++this.allpassL2Pos % this.allpassL2Length;
 
             this.buffer[this.allpassR1 + this.allpassR1Pos] = inp + this.buffer[this.allpassR1 + this.allpassR1Pos] * this.ring;
             var outR1 = inp - this.buffer[this.allpassR1 + this.allpassR1Pos] * this.ring;
-            this.allpassR1Pos = Convert.ToInt32(++this.allpassR1Pos % this.allpassR1Length);
+            this.allpassR1Pos = ++this.allpassR1Pos % this.allpassR1Length;
             this.buffer[this.allpassR2 + this.allpassR2Pos] = outR1 + this.buffer[this.allpassR2 + this.allpassR2Pos] * this.ring;
             var outR2 = outR1 - this.buffer[this.allpassR2 + this.allpassR2Pos] * this.ring;
             spl1 = spl1 + outR2 * this.wet;
-            this.allpassR2Pos = Convert.ToInt32(++this.allpassR2Pos % this.allpassR2Length);
+            this.allpassR2Pos = ++this.allpassR2Pos % this.allpassR2Length;
         }
 
         public static IEnumerable<IEffectParameter> Parameters()

@@ -61,10 +61,8 @@ namespace RalriBex.Recast.Wpf.Effects.Image
         /// </summary>
         protected override void ProcessingFrame(CommandBuffer commandBuffer)
         {
-            {
-                this.data.time += DateTime.Now.Second;
-                commandBuffer.UpdateBufferData(this.constantBuffer, ref this.data);
-            }
+            this.data.time += DateTime.Now.Second;
+            commandBuffer.UpdateBufferData(this.constantBuffer, ref this.data);
         }
 
         /// <summary>
