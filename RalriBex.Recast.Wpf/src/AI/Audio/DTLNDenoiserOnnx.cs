@@ -46,8 +46,8 @@ namespace RalriBex.Recast.Wpf.AI.Audio
         {
             // At 16 kHz the window is 512 samples and the hop is 128, so each call consumes and
             // produces 128 float samples and windows overlap by four.
-            this.buffer_len = (int)Math.Round(fs_target * 0.032);
-            this.shift_len = (int)Math.Round(fs_target * 0.008);
+            this.buffer_len = (int)Math.Round(fs_target * (buffer_len_ms / 1000.0));
+            this.shift_len = (int)Math.Round(fs_target * (shift_len_ms / 1000.0));
 
             this.buffer_bytes_len = buffer_len * 4;
             this.shift_bytes_len = shift_len * 4;
